@@ -1,0 +1,11 @@
+namespace ValheimSquad;
+
+/// <summary>
+/// Walk is the first value, so an unset MovementMode is Walk.
+/// </summary>
+public enum MovementMode
+{
+    Walk,
+    Normal,
+    Sprint
+}
