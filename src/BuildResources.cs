@@ -294,7 +294,7 @@ public sealed class BuildResources
     private static Inventory Owned(Character actor)
     {
         // Prefers the Body-owned inventory, then a Humanoid's own. Null is ignored by Add.
-        return Body.For(actor)?.OwnedInventory
+        return BodyHealth.Of(actor)?.OwnedInventory
             ?? (actor is Humanoid humanoid ? humanoid.GetInventory() : null);
     }
 

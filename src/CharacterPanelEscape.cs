@@ -1,3 +1,5 @@
+using HarmonyLib;
+
 namespace ValheimSquad;
 
 [HarmonyPatch(typeof(Menu), nameof(Menu.Update))]

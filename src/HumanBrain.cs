@@ -1,7 +1,7 @@
 using System;
 using System.Reflection;
 using HarmonyLib;
-using Pathfinding;
+using static Pathfinding;
 using UnityEngine;
 namespace ValheimSquad
 {

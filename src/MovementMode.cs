@@ -7,5 +7,6 @@ public enum MovementMode
 {
     Walk,
     Normal,
-    Sprint
+    Sprint,
+    Hold
 }

@@ -1,3 +1,6 @@
+using HarmonyLib;
+using System.Reflection;
+
 namespace ValheimSquad;
 
 public static class MovementModes

@@ -1,3 +1,12 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using HarmonyLib;
+using BepInEx.Configuration;
+using UnityEngine;
+
 namespace ValheimSquad;
 
 /// <summary>

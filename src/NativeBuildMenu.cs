@@ -1,3 +1,9 @@
+using System.Reflection;
+using System.Collections.Generic;
+using HarmonyLib;
+using UnityEngine;
+using UnityEngine.EventSystems;
+
 namespace ValheimSquad;
 
 public static class NativeBuildMenu

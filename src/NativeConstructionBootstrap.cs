@@ -1,3 +1,7 @@
+using System;
+using HarmonyLib;
+using UnityEngine;
+
 namespace ValheimSquad;
 
 [HarmonyPatch(typeof(Hud), nameof(Hud.SetupPieceInfo))]

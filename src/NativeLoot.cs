@@ -165,11 +165,11 @@ namespace ValheimSquad
             }
             if (NativeStep != null)
             {
-                bool sprint = !inWater && IsStealth?.Invoke() != true && Mode == MovementMode.Sprint &&
+                bool nativeSprint = !inWater && IsStealth?.Invoke() != true && Mode == MovementMode.Sprint &&
                     (CanSprint?.Invoke() ?? true);
                 unit.SetWalk(!inWater && Mode == MovementMode.Walk);
                 bool movedNative = NativeStep(dt, doorApproachRemaining > 0f
-                    ? doorApproach : goal, sprint);
+                    ? doorApproach : goal, nativeSprint);
                 // Sem rota nativa em terra, tenta seguir até a aproximação de
                 // uma porta.
                 if (!movedNative && !inWater)
@@ -188,7 +188,7 @@ namespace ValheimSquad
                         }
                     }
                     if (doorApproachRemaining > 0f)
-                        movedNative = NativeStep(dt, doorApproach, sprint);
+                        movedNative = NativeStep(dt, doorApproach, nativeSprint);
                 }
                 if (inWater && !movedNative && CanSwimStep != null && CanSwimStep(position, goal))
                     SwimStep?.Invoke(goal);

@@ -262,7 +262,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
   return Rect.MinMaxRect(Mathf.Min(dragStart.x,mouse.x),Mathf.Min(dragStart.y,mouse.y),Mathf.Max(dragStart.x,mouse.x),Mathf.Max(dragStart.y,mouse.y));}
  void HandleSelection(){if(Input.GetMouseButtonDown(0)&&!PointerOnHud()){dragging=true;dragAdditive=Input.GetKey(KeyCode.LeftShift)||Input.GetKey(KeyCode.RightShift);dragStart=new Vector2(Input.mousePosition.x,Screen.height-Input.mousePosition.y);}
   // A release within 6 px on both axes counts as a click, not a marquee.
-  if(!dragging||!Input.GetMouseButtonUp(0))return;dragging=false;Rect r=DragRect();if(r.width<6&&r.height<6){Click();return;}
+  if(!dragging||!Input.GetMouseButtonUp(0))return;dragging=false;Rect r=DragRect();if(r.width<6&&r.height<6){Click(false);return;}
   // Shift at press or at release, or Alt, adds to the current group instead of replacing it.
   if(!dragAdditive&&!Input.GetKey(KeyCode.LeftShift)&&!Input.GetKey(KeyCode.RightShift)&&!AltHeld)group.Clear();
   Camera cam=Camera.main; if(!cam)return;

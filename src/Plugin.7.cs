@@ -88,13 +88,13 @@ public sealed partial class Plugin : BaseUnityPlugin
             float magicLevel = MagicSkills.Level(subject);
             // Players read native Eitr. Others use their CompanionFood, or 0 if they have none.
             float eitr = subject is Player avatar ? avatar.GetEitr() : CompanionFood.Of(subject)?.Eitr ?? 0;
-            CharacterResource("Eitr", eitr, global::MagicRules.Eitr(magicLevel), new Color(.25f, .2f, .4f), "");
+            CharacterResource("Eitr", eitr, MagicRules.Eitr(magicLevel), new Color(.25f, .2f, .4f), "");
             CharacterSection(ModText.Get("ATRIBUTOS"));
             if (attributes != null)
             {
                 CharacterAttributePair(ModText.Get("Força"), attributes.Strength, ModText.Get("Capacidade de carga: ") + StrengthCapacity.For(subject).ToString("F0") + " kg", ModText.Get("Atletismo"), subject.GetSkillLevel(Skills.SkillType.Run), ModText.Get("Velocidade de movimento e estamina."));
                 CharacterAttributePair(ModText.Get("Resistência"), attributes.Toughness, ModText.Get("Tolerância a ferimentos, deterioração e limite de coma."), ModText.Get("Combate"), attributes.Combat, ModText.Get("Intervalo de ataque: ") + CombatDirector.IntervalFor(subject).ToString("F2") + " s");
-                CharacterAttributePair(ModText.Get("Defesa"), subject.GetSkillLevel(Skills.SkillType.Blocking), CombatPosture.Blocking(subject) ? ModText.Get("Bloquear ativo: +20 Defesa, limitado a 100. Defesa base: ") + attributes.Defense.ToString("F1") + ModText.Get(". O bônus é temporário.") : ModText.Get("Bloqueios e reação defensiva."), ModText.Get("Magia"), magicLevel, ModText.Get("Eitr máximo: ") + global::MagicRules.Eitr(magicLevel).ToString("F0") + ModText.Get(" • efeitos e eficiência dos feitiços."));
+                CharacterAttributePair(ModText.Get("Defesa"), subject.GetSkillLevel(Skills.SkillType.Blocking), CombatPosture.Blocking(subject) ? ModText.Get("Bloquear ativo: +20 Defesa, limitado a 100. Defesa base: ") + attributes.Defense.ToString("F1") + ModText.Get(". O bônus é temporário.") : ModText.Get("Bloqueios e reação defensiva."), ModText.Get("Magia"), magicLevel, ModText.Get("Eitr máximo: ") + MagicRules.Eitr(magicLevel).ToString("F0") + ModText.Get(" • efeitos e eficiência dos feitiços."));
             }
         }
         else
@@ -420,12 +420,12 @@ public sealed partial class Plugin : BaseUnityPlugin
     {
         bool any = IsSquad(selected);
         // With no squad member selected, Run is shown and the middle button is not highlighted.
-        MovementMode effectiveMode = any ? RequestedMode(selected) : MovementMode.Run;
-        string modeText = effectiveMode == MovementMode.Locomotion ? "Andar" :
+        MovementMode effectiveMode = any ? RequestedMode(selected) : MovementMode.Sprint;
+        string modeText = effectiveMode == MovementMode.Walk ? "Andar" :
             SyncPace.Value ? "Acompanhar o mais lento" : "Avançar";
         // Order must match the index used below: walk, run, then pair for the synced pace.
         paceIcons ??= new[] { CreatePaceIcon(false, false), CreatePaceIcon(true, false), CreatePaceIcon(false, true) };
-        Texture2D modeIcon = paceIcons[effectiveMode == MovementMode.Locomotion ? 0 : SyncPace.Value ? 2 : 1];
+        Texture2D modeIcon = paceIcons[effectiveMode == MovementMode.Walk ? 0 : SyncPace.Value ? 2 : 1];
         Rect rect = hudBlocks[3];
         HudFrame(rect);
         GUILayout.BeginArea(new Rect(rect.x + 4, rect.y + 6, rect.width - 8, 28));

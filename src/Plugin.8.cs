@@ -11,7 +11,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Valheim.SettingsGui;
 using ServerSync;
-using static ValheimSquad.FormationDeployment;
+using static ValheimSquad.FormationMath;
 using Random = UnityEngine.Random;
 
 public sealed partial class Plugin : BaseUnityPlugin

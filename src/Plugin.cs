@@ -251,7 +251,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         if (!IsSquad(selected))
         {
             WorldNotice("Selecione um membro do esquadrão para coletar.",
-                world: item.Target.transform.position + Vector3.up);
+                position: item.Target.transform.position + Vector3.up);
             return true;
         }
         // The list may be up to 0.35 s old. A target that has left the radius swallows the click
@@ -372,7 +372,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         {
             WorldNotice(self ? ModText.Get("Selecione um personagem consciente para deitar.")
                 : ModText.Get("Selecione quem está carregando um paciente."),
-                world: contextBed.transform.position + Vector3.up * 1.5f);
+                position: contextBed.transform.position + Vector3.up * 1.5f);
             return;
         }
         BodyHealth occupied = BodyHealth.BedOccupant(contextBed);
@@ -382,7 +382,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             // lie down.
             WorldNotice(occupied.Body == actor && self
                 ? ModText.Get("Já estou descansando nesta cama.")
-                : ModText.Get("A cama já está ocupada."), actor: actor);
+                : ModText.Get("A cama já está ocupada."), source: actor);
             return;
         }
         // Current orders are stopped before the medical task starts so they do not compete with
@@ -489,7 +489,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         GUILayout.Label(ModText.Get("Desnutrição • desempenho ") + (value * 100f).ToString("F0") + "%", characterBodyStyle);
         GUI.color = old;
     }
-    public void GraveLog(string message, bool error)
+    public void GraveLog(string message, bool error = false)
     {
         if (error) Logger.LogError(message);
         else Logger.LogInfo(message);

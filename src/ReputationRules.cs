@@ -26,7 +26,7 @@ namespace ValheimSquad
             return playerWounds ? 0 : Math.Max(0, Math.Min(2, 6 - alreadyPaid));
         }
 
-        public static int DeathPenalty(bool execution, bool hostileCombat, bool witnessed, bool alreadyAccounted)
+        public static int DeathPenalty(bool execution, bool hostileCombat, bool witnessed, bool alreadyAccounted = false)
         {
             // Applies only once per death. It needs a witness and either an execution or a death
             // outside hostile combat.

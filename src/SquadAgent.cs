@@ -153,7 +153,7 @@ namespace ValheimSquad
             GetComponent<ZSyncAnimation>()?.SetBool(baseChair.m_attachAnimation, true);
         }
 
-        internal void SitInChair(Chair chair, float duration)
+        internal void SitInChair(Chair chair, float duration = 0f)
         {
             baseChair = chair;
             baseWait = duration;
@@ -860,7 +860,7 @@ namespace ValheimSquad
             // Older saves hold only vs_running; it is turned into a movement mode when
             // vs_movement_mode is absent.
             navigation.Mode = (MovementMode)view.GetZDO().GetInt("vs_movement_mode",
-                view.GetZDO().GetBool("vs_running", false) ? (int)MovementMode.Run : (int)MovementMode.Normal);
+                view.GetZDO().GetBool("vs_running", false) ? (int)MovementMode.Sprint : (int)MovementMode.Normal);
             navigation.CanSwimStep = (from, to) => SwimmingRecovery.ClearStep(Body, from, to);
             navigation.CanSprint = () => (Individual.Of(Body)?.CanSprint ?? false) &&
                 SquadPace.Allows(Body);

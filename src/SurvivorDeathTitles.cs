@@ -1,3 +1,6 @@
+using System;
+using HarmonyLib;
+
 namespace ValheimSquad;
 
 [HarmonyPatch(typeof(Player), nameof(Player.OnDeath))]

@@ -570,7 +570,7 @@ internal static class WorkBases
         if (view.IsOwner()) view.GetZDO().Set(NameKey, name);
     }
 
-    internal static bool Contains(Vector3 center, Vector3 point, float radius)
+    internal static bool Contains(Vector3 center, Vector3 point, float radius = WorkRadius)
     {
         Vector3 offset = point - center;
         // Height is ignored. Squared lengths are compared, so a 60 m radius checks against 3600.
