@@ -32,11 +32,13 @@ public static class World
         Active(new GameObject("_ZNet"), g => g.AddComponent<ZNet>());
         Active(new GameObject("_ObjectDB"), g => g.AddComponent<ObjectDB>().m_items = items);
         var scenePrefabs = new List<GameObject>(items) { PlayerPrefab() };
+        scenePrefabs.AddRange(Pieces());
         Active(new GameObject("_ZNetScene"), g => g.AddComponent<ZNetScene>().m_prefabs = scenePrefabs);
         new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
         new GameObject("_Game").AddComponent<Game>();
         new GameObject("_EnvMan").AddComponent<EnvMan>();
         new GameObject("_Console").AddComponent<Console>();
+        new GameObject("_GUI").AddComponent<InventoryGui>().gameObject.AddComponent<Minimap>().gameObject.AddComponent<UnifiedPopup>();
         var camera = new GameObject("Main Camera") { tag = "MainCamera" };
         camera.AddComponent<Camera>();
         camera.AddComponent<GameCamera>();
@@ -89,6 +91,52 @@ public static class World
         shared.m_foodRegen = regen;
         shared.m_foodBurnTime = 1200f;
         return go;
+    }
+
+    /// <summary>The game's building pieces that the plug-in looks up by name.</summary>
+    static IEnumerable<GameObject> Pieces()
+    {
+        GameObject Build(string name, string label, Vector3 size, params (string item, int amount)[] cost)
+        {
+            var go = Prefab(name);
+            go.layer = LayerMask.NameToLayer("piece");
+            go.GetComponent<ZNetView>().m_persistent = true;
+            go.AddComponent<BoxCollider>().size = size;
+            var piece = go.AddComponent<Piece>();
+            piece.m_name = label;
+            piece.m_resources = System.Array.ConvertAll(cost, c => new global::Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab(c.item).GetComponent<ItemDrop>(), m_amount = c.amount });
+            go.AddComponent<WearNTear>();
+            return go;
+        }
+        GameObject With<T>(GameObject go, System.Action<T> setup = null) where T : Component
+        {
+            setup?.Invoke(go.AddComponent<T>());
+            return go;
+        }
+        Transform Point(GameObject go, Vector3 at)
+        {
+            var point = new GameObject("point").transform;
+            point.SetParent(go.transform, false);
+            point.localPosition = at;
+            return point;
+        }
+        var bed = Build("bed", "$piece_bed", new Vector3(1f, .5f, 2f), ("Wood", 8));
+        var chair = Build("piece_chair", "$piece_chair", new Vector3(.6f, 1f, .6f), ("Wood", 2));
+        return new[]
+        {
+            Build("wood_floor", "$piece_woodfloor", new Vector3(2f, .2f, 2f), ("Wood", 2)),
+            Build("wood_pole", "$piece_woodpole", new Vector3(.2f, 2f, .2f), ("Wood", 1)),
+            Build("wood_beam", "$piece_woodbeam", new Vector3(2f, .2f, .2f), ("Wood", 2)),
+            Build("wood_roof", "$piece_woodroof", new Vector3(2f, .2f, 2f), ("Wood", 2)),
+            Build("wood_stair", "$piece_woodstair", new Vector3(1f, 2f, 2f), ("Wood", 2)),
+            Build("blackmarble_2x2x2", "$piece_blackmarble", new Vector3(2f, 2f, 2f), ("Stone", 6)),
+            With<Door>(Build("piece_dvergr_wood_door", "$piece_dvergr_wood_door", new Vector3(2f, 3f, .2f), ("Wood", 6))),
+            With<Bed>(bed, b => b.m_spawnPoint = Point(bed, Vector3.up * .5f)),
+            With<Chair>(chair, c => c.m_attachPoint = Point(chair, Vector3.up * .5f)),
+            With<Container>(Build("piece_chest_wood", "$piece_chestwood", new Vector3(1f, 1f, .6f), ("Wood", 10)), c => c.m_name = "$piece_chestwood"),
+            With<Fireplace>(Build("piece_groundtorch_wood", "$piece_groundtorchwood", new Vector3(.3f, 1.5f, .3f), ("Wood", 2), ("Resin", 2))),
+            With<CraftingStation>(Build("piece_workbench", "$piece_workbench", new Vector3(2f, 1f, 1f), ("Wood", 10)), s => s.m_name = "$piece_workbench"),
+        };
     }
 
     static GameObject PlayerPrefab()
