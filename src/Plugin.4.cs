@@ -299,6 +299,7 @@ namespace ValheimSquad
             if (Input.GetKeyDown(KeyCode.F)) factionsOpen = !factionsOpen;
             if (Input.GetKeyDown(KeyCode.B)) ToggleConstruction("Hammer");
             if (Input.GetKeyDown(KeyCode.T)) RoofVisibility.Enabled = !RoofVisibility.Enabled;
+            if (Input.GetKeyDown(KeyCode.X)) StopSelected();
             if (selected && selected.IsDead()) ClearSelection();
             if(Input.GetKeyDown(KeyCode.Alpha1)||Input.GetKeyDown(KeyCode.Keypad1))SimulationSpeed.Select(1);
             if(Input.GetKeyDown(KeyCode.Alpha2)||Input.GetKeyDown(KeyCode.Keypad2))SimulationSpeed.Select(2);

@@ -251,10 +251,11 @@ public sealed partial class Plugin : BaseUnityPlugin {
  void CycleMovement(bool reverse=false){var c=CommandUnits(); if(c.Length==0)return;
   Character reference=IsSquad(selected)?selected:c[0];bool walking=RequestedMode(reference)==MovementMode.Walk;
   // mixRunning reads SyncPace before it is overwritten. Running with SyncPace off becomes Walk
-  // with SyncPace on. Running with SyncPace on becomes Normal with SyncPace off.
+  // with SyncPace on. Running with SyncPace on becomes Normal with SyncPace off. Walk becomes
+  // Normal with SyncPace on, closing the cycle; reverse runs it backwards.
   bool mixRunning=!walking && SyncPace.Value;
-  SyncPace.Value=reverse?walking:!walking && !mixRunning;
-  MovementMode target=(reverse?!walking && !mixRunning:mixRunning)?MovementMode.Normal:MovementMode.Walk;
+  SyncPace.Value=reverse?!walking:!mixRunning;
+  MovementMode target=(reverse?!mixRunning:walking || mixRunning)?MovementMode.Normal:MovementMode.Walk;
   foreach(var x in c){if(x==player)playerNav.Mode=target; else x.GetComponent<SquadAgent>().Mode=target;}
   SquadPace.Bind(c);
  }

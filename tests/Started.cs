@@ -15,6 +15,8 @@ public sealed class Started : IDisposable
     public Started(int frames = 60)
     {
         Engine.Reset();
+        UnityEngine.Random.InitState(1);
+        WorldGenerator.Initialize(1);
         World.LoadPlugin();
         Player = World.Build();
         Engine.Run(frames);

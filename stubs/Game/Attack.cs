@@ -82,11 +82,16 @@ public class Attack
         GetProjectileSpawnPoint(out Vector3 spawn, out Vector3 aim);
         if (!prefab) return;
         GameObject shot = Object.Instantiate(prefab, spawn, Quaternion.LookRotation(aim));
+        Vector3 velocity = aim * (m_projectileVel + (ammoAttack?.m_projectileVel ?? 0f));
         Rigidbody body = shot.GetComponent<Rigidbody>();
-        if (body) body.linearVelocity = aim * (m_projectileVel + (ammoAttack?.m_projectileVel ?? 0f));
+        if (body) body.linearVelocity = velocity;
+        // The shot carries its shooter and the weapon's and ammo's damage.
+        HitData.DamageTypes damage = m_weapon != null ? m_weapon.GetDamage() : default;
+        if (ammo != null) damage.Add(ammo.GetDamage());
+        shot.GetComponent<Projectile>()?.Setup(m_character, velocity, damage);
     }
 
-    // Hits every enemy character and every destructible inside the swing's reach and arc.
+    // Hits every enemy character and every destructible (trees, logs, rocks, pieces) inside the swing's reach and arc.
     public void DoMeleeAttack()
     {
         if (!m_character) return;
@@ -100,12 +105,12 @@ public class Attack
             target.Damage(MakeHit(target.GetCenterPoint(), t.forward));
             hitSomething = true;
         }
-        var seen = new HashSet<Destructible>();
+        var seen = new HashSet<IDestructible>();
         foreach (Collider col in Physics.OverlapSphere(origin, m_attackRange))
         {
-            Destructible destructible = col ? col.GetComponentInParent<Destructible>() : null;
-            if (!destructible || !seen.Add(destructible)) continue;
-            Vector3 point = col.bounds.center;
+            IDestructible destructible = col ? col.GetComponentInParent<IDestructible>() : null;
+            if (destructible == null || destructible is Character || !seen.Add(destructible)) continue;
+            Vector3 point = col.ClosestPoint(origin);
             if (!InReach(origin, t.forward, point)) continue;
             destructible.Damage(MakeHit(point, t.forward));
             hitSomething = true;

@@ -62,6 +62,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable, IWaterInteract
         UpdateGroundTilt(dt);
         // A humanoid's running attack lands its hit and ends as time passes.
         if (this is Humanoid humanoid && humanoid.m_currentAttack != null) humanoid.m_currentAttack.Update(dt);
+        m_seman.Update(dt);
         CheckDeath();
     }
 
@@ -134,6 +135,8 @@ public class Character : MonoBehaviour, IDestructible, Hoverable, IWaterInteract
     public void RPC_Damage(long sender, HitData hit)
     {
         if (IsDead() || hit == null) return;
+        // A humanoid's raised shield takes the hit first; a full block ends it.
+        if (this is Humanoid blocker && blocker.BlockAttack(hit, hit.GetAttacker()) && hit.GetTotalDamage() <= 0f) return;
         // Only players' own equipment armor is taken here.
         float armor = !IsPlayer() ? 0f : GetBodyArmor();
         hit.ApplyResistance(GetDamageModifiers(), out HitData.DamageModifier mod);

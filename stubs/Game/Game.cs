@@ -31,8 +31,7 @@ public class Game : MonoBehaviour
 
     public void UpdatePause()
     {
-        if (IsPaused()) Time.timeScale = 0f;
-        else if (Time.timeScale == 0f) Time.timeScale = 1f;
+        Time.timeScale = IsPaused() ? 0f : 1f;
     }
 
     public bool EverybodyIsTryingToSleep() => Player.m_localPlayer && !Player.m_localPlayer.IsDead() && Player.m_localPlayer.IsSleeping();

@@ -73,7 +73,8 @@ public class Hud : MonoBehaviour
         m_loadingScreen = Part("LoadingScreen").gameObject.AddComponent<CanvasGroup>();
         m_loadingScreen.alpha = 0f;
         m_buildHud = Part("BuildHud").gameObject;
-        m_buildUi = m_buildHud.AddComponent<BuildUi>();
+        m_buildUi = Part("BuildUi").gameObject.AddComponent<BuildUi>();
+        m_buildUi.gameObject.SetActive(false);
         m_buildSelection = Part("BuildSelection", m_buildHud.transform).gameObject.AddComponent<TMP_Text>();
         m_pieceDescription = Part("PieceDescription", m_buildHud.transform).gameObject.AddComponent<TMP_Text>();
         m_buildIcon = Part("BuildIcon", m_buildHud.transform).gameObject.AddComponent<Image>();
@@ -154,6 +155,14 @@ public class Hud : MonoBehaviour
         m_pieceDescription.text = piece ? piece.m_description : "";
         int count = piece && piece.m_resources != null ? piece.m_resources.Length : 0;
         for (int i = 0; i < m_requirementItems.Length; i++) m_requirementItems[i].SetActive(i < count);
+        for (int i = 0; i < count && i < m_requirementItems.Length; i++)
+        {
+            Piece.Requirement requirement = piece.m_resources[i];
+            if (requirement == null || !requirement.m_resItem) continue;
+            string item = requirement.m_resItem.m_itemData.m_shared.m_name;
+            TMP_Text text = m_requirementItems[i].GetComponent<TMP_Text>() ?? m_requirementItems[i].AddComponent<TMP_Text>();
+            text.text = Localization.instance.Localize(item) + " " + Player.m_localPlayer.GetInventory().CountItems(item) + "/" + requirement.m_amount;
+        }
     }
 
     public void UpdateShipHud(Player player, float dt)

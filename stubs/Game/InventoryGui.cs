@@ -40,10 +40,12 @@ public class InventoryGui : MonoBehaviour
     {
         instance = this;
         m_animator = gameObject.GetComponent<Animator>() ?? gameObject.AddComponent<Animator>();
-        m_player = Panel("Player");
-        m_crafting = Panel("Crafting");
-        m_info = Panel("Info");
-        m_container = Panel("Container");
+        // Laid out around the screen centre of the overlay canvas: the player's grid at the top, the
+        // recipe list left of it, the character info right of it and an open container below it.
+        m_player = Panel("Player", null, new Vector2(600f, 320f), new Vector2(0f, 340f));
+        m_crafting = Panel("Crafting", null, new Vector2(560f, 600f), new Vector2(-620f, 200f));
+        m_info = Panel("Info", null, new Vector2(200f, 320f), new Vector2(420f, 340f));
+        m_container = Panel("Container", null, new Vector2(600f, 300f), new Vector2(0f, 22f));
         m_playerGrid = m_player.gameObject.AddComponent<InventoryGrid>();
         m_containerGrid = m_container.gameObject.AddComponent<InventoryGrid>();
         m_playerGrid.m_onSelected = OnSelectedItem;
@@ -58,11 +60,13 @@ public class InventoryGui : MonoBehaviour
         m_container.gameObject.SetActive(false);
     }
 
-    private RectTransform Panel(string name, Transform parent = null)
+    private RectTransform Panel(string name, Transform parent = null, Vector2? size = null, Vector2 position = default)
     {
         var panel = new GameObject(name, typeof(RectTransform));
         panel.transform.SetParent(parent ? parent : transform, false);
-        return (RectTransform)panel.transform;
+        var rect = (RectTransform)panel.transform;
+        if (size.HasValue) { rect.sizeDelta = size.Value; rect.anchoredPosition = position; }
+        return rect;
     }
 
     public void OnDestroy() { if (instance == this) instance = null; }
@@ -215,7 +219,7 @@ public class InventoryGui : MonoBehaviour
         var recipes = new List<Recipe>();
         if (ObjectDB.instance)
             foreach (Recipe recipe in ObjectDB.instance.m_recipes)
-                if (recipe && recipe.m_enabled && recipe.m_item) recipes.Add(recipe);
+                if (recipe && recipe.m_enabled && recipe.m_item && (!recipe.m_craftingStation || Player.m_localPlayer && Player.m_localPlayer.GetCurrentCraftingStation() is CraftingStation station && station.m_name == recipe.m_craftingStation.m_name)) recipes.Add(recipe);
         UpdateRecipeList(recipes);
     }
 
@@ -252,8 +256,7 @@ public class InventoryGui : MonoBehaviour
         m_craftRecipe = null;
         if (!recipe || !player) return;
         Inventory inventory = player.GetInventory();
-        foreach (Piece.Requirement req in recipe.m_resources)
-            if (req != null && req.m_resItem && inventory.CountItems(req.m_resItem.m_itemData.m_shared.m_name) < req.m_amount) return;
+        if (!player.HaveRequirements(recipe, false, 1)) return;
         if (!inventory.CanAddItem(recipe.m_item.m_itemData, recipe.m_amount)) return;
         foreach (Piece.Requirement req in recipe.m_resources)
             if (req != null && req.m_resItem) inventory.RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, req.m_amount, -1, false);

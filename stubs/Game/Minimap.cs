@@ -143,7 +143,6 @@ public class Minimap : MonoBehaviour
     {
         PinData pin = new PinData { m_pos = pos, m_type = type, m_name = name, m_save = save, m_checked = isChecked, m_ownerID = ownerID };
         m_pins.Add(pin);
-        if (type == PinType.Death) m_deathPin = pin;
         return pin;
     }
 

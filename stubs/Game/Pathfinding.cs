@@ -52,7 +52,15 @@ public class Pathfinding : MonoBehaviour
     {
         Vector3 start = from + Vector3.up * 0.5f, delta = to + Vector3.up * 0.5f - start;
         float distance = delta.magnitude;
-        return distance > 0.01f && Physics.Raycast(start, delta / distance, out RaycastHit hit, distance, s_blockMask, QueryTriggerInteraction.Ignore) && hit.collider && !hit.collider.GetComponentInParent<Door>();
+        return distance > 0.01f && Physics.Raycast(start, delta / distance, out RaycastHit hit, distance, s_blockMask, QueryTriggerInteraction.Ignore) && hit.collider && !hit.collider.GetComponentInParent<Door>() && !AtGoal(hit.collider, to);
+    }
+
+    // A solid piece the goal lies on (a portal, an altar, a helm) is where the path ends, not a block on it.
+    static bool AtGoal(Collider collider, Vector3 goal)
+    {
+        Bounds bounds = collider.bounds;
+        bounds.Expand(0.5f);
+        return bounds.Contains(goal);
     }
 
     public bool HavePath(Vector3 from, Vector3 to, AgentType agentType)

@@ -147,7 +147,6 @@ public class Player : Humanoid
         if (IsDead()) return;
         m_timeSinceDeath += dt;
         UpdateAttach();
-        m_seman.Update(dt);
         UpdateFood(dt, false);
         if (IsRunning() && IsOnGround())
         {
@@ -942,7 +941,7 @@ public class Player : Humanoid
                 foreach (ItemDrop.ItemData item in m_inventory.GetAllItems().ToArray()) container.GetInventory().MoveItemToThis(m_inventory, item);
             }
         }
-        if (Minimap.instance) Minimap.instance.AddPin(transform.position, Minimap.PinType.Death, "$hud_mapday", true, false);
+        if (Minimap.instance) Minimap.instance.m_deathPin = Minimap.instance.AddPin(transform.position, Minimap.PinType.Death, "$hud_mapday", true, false);
         Message(MessageHud.MessageType.Center, hard ? "$msg_youdied" : "$msg_softdeath");
     }
 }

@@ -15,6 +15,20 @@ public class VisEquipment : MonoBehaviour
 
     private void Awake() => m_nview = GetComponent<ZNetView>();
 
+    // The look follows what the object's ZDO holds, so a body loaded from a saved ZDO shows its stored look.
+    private void Update()
+    {
+        var view = m_nViewOverride ? m_nViewOverride : m_nview;
+        if (!view || !view.IsValid()) return;
+        ZDO zdo = view.GetZDO();
+        int model = zdo.GetInt(ZDOVars.s_modelIndex, m_modelIndex);
+        if (model != m_modelIndex) SetModel(model);
+        m_hairItem = zdo.GetInt(ZDOVars.s_hairItem, m_hairItem);
+        m_beardItem = zdo.GetInt(ZDOVars.s_beardItem, m_beardItem);
+        m_skinColor = zdo.GetVec3(ZDOVars.s_skinColor, m_skinColor);
+        m_hairColor = zdo.GetVec3(ZDOVars.s_hairColor, m_hairColor);
+    }
+
     private ZDO Owned()
     {
         var view = m_nViewOverride ? m_nViewOverride : m_nview ? m_nview : m_nview = GetComponent<ZNetView>();

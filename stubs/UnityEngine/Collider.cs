@@ -205,5 +205,50 @@ namespace UnityEngine
             hit = Hit(ray, best, inv.transpose.MultiplyVector(normal).normalized, face);
             return true;
         }
+
+        // Concave: the nearest point on any triangle (in world space), so overlaps test the surface, not its box.
+        public override Vector3 ClosestPoint(Vector3 position)
+        {
+            Vector3[] v = sharedMesh ? sharedMesh.vertices : null;
+            if (convex || v == null || v.Length == 0) return base.ClosestPoint(position);
+            Matrix4x4 m = World;
+            Vector3 p = m.inverse.MultiplyPoint3x4(position), best = p;
+            float bestDistance = float.PositiveInfinity;
+            for (int s = 0; s < sharedMesh.subMeshCount; s++)
+            {
+                int[] tri = sharedMesh.GetIndices(s);
+                for (int i = 0; i + 2 < tri.Length; i += 3)
+                {
+                    Vector3 a = v[tri[i]], b = v[tri[i + 1]], c = v[tri[i + 2]];
+                    Vector3 lo = Vector3.Min(a, Vector3.Min(b, c)), hi = Vector3.Max(a, Vector3.Max(b, c));
+                    if ((Vector3.Max(lo, Vector3.Min(hi, p)) - p).sqrMagnitude >= bestDistance) continue;
+                    Vector3 q = OnTriangle(p, a, b, c);
+                    float d = (q - p).sqrMagnitude;
+                    if (d < bestDistance) { bestDistance = d; best = q; }
+                }
+            }
+            return m.MultiplyPoint3x4(best);
+        }
+
+        static Vector3 OnTriangle(Vector3 p, Vector3 a, Vector3 b, Vector3 c)
+        {
+            Vector3 ab = b - a, ac = c - a, ap = p - a;
+            float d1 = Vector3.Dot(ab, ap), d2 = Vector3.Dot(ac, ap);
+            if (d1 <= 0f && d2 <= 0f) return a;
+            Vector3 bp = p - b;
+            float d3 = Vector3.Dot(ab, bp), d4 = Vector3.Dot(ac, bp);
+            if (d3 >= 0f && d4 <= d3) return b;
+            float vc = d1 * d4 - d3 * d2;
+            if (vc <= 0f && d1 >= 0f && d3 <= 0f) return a + ab * (d1 / (d1 - d3));
+            Vector3 cp = p - c;
+            float d5 = Vector3.Dot(ab, cp), d6 = Vector3.Dot(ac, cp);
+            if (d6 >= 0f && d5 <= d6) return c;
+            float vb = d5 * d2 - d1 * d6;
+            if (vb <= 0f && d2 >= 0f && d6 <= 0f) return a + ac * (d2 / (d2 - d6));
+            float va = d3 * d6 - d5 * d4;
+            if (va <= 0f && d4 - d3 >= 0f && d5 - d6 >= 0f) return b + (c - b) * ((d4 - d3) / ((d4 - d3) + (d5 - d6)));
+            float denom = 1f / (va + vb + vc);
+            return a + ab * (vb * denom) + ac * (vc * denom);
+        }
     }
 }
