@@ -117,7 +117,8 @@ public static class World
         }
         GameObject With<T>(GameObject go, System.Action<T> setup = null) where T : Component
         {
-            setup?.Invoke(go.AddComponent<T>());
+            var component = go.AddComponent<T>();
+            setup?.Invoke(component);
             return go;
         }
         Transform Point(GameObject go, Vector3 at)
@@ -126,6 +127,12 @@ public static class World
             point.SetParent(go.transform, false);
             point.localPosition = at;
             return point;
+        }
+        // A fire burns wood and warms a heat area around it.
+        void Fire(Fireplace fire)
+        {
+            fire.m_fuelItem = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>();
+            Point(fire.gameObject, Vector3.zero).gameObject.AddComponent<EffectArea>().m_type = EffectArea.Type.Heat;
         }
         var bed = Build("bed", "$piece_bed", new Vector3(1f, .5f, 2f), ("Wood", 8));
         var chair = Build("piece_chair", "$piece_chair", new Vector3(.6f, 1f, .6f), ("Wood", 2));
@@ -141,7 +148,7 @@ public static class World
             With<Bed>(bed, b => b.m_spawnPoint = Point(bed, Vector3.up * .5f)),
             With<Chair>(chair, c => c.m_attachPoint = Point(chair, Vector3.up * .5f)),
             With<Container>(Build("piece_chest_wood", "$piece_chestwood", new Vector3(1f, 1f, .6f), ("Wood", 10)), c => c.m_name = "$piece_chestwood"),
-            With<Fireplace>(Build("piece_groundtorch_wood", "$piece_groundtorchwood", new Vector3(.3f, 1.5f, .3f), ("Wood", 2), ("Resin", 2))),
+            With<Fireplace>(Build("piece_groundtorch_wood", "$piece_groundtorchwood", new Vector3(.3f, 1.5f, .3f), ("Wood", 2), ("Resin", 2)), Fire),
             With<CraftingStation>(Build("piece_workbench", "$piece_workbench", new Vector3(2f, 1f, 1f), ("Wood", 10)), s => s.m_name = "$piece_workbench"),
         };
         GameObject Terrain(string name, TerrainOp.Settings settings)
@@ -168,7 +175,7 @@ public static class World
             Build("wood_wall_roof", "$piece_woodwallroof", new Vector3(2f, 1f, .2f), ("Wood", 2)),
             Build("wood_wall_half", "$piece_woodwallhalf", new Vector3(2f, 1f, .2f), ("Wood", 1)),
             Build("wood_wall_quarter", "$piece_woodwallquarter", new Vector3(1f, 1f, .2f), ("Wood", 1)),
-            With<Fireplace>(Build("fire_pit", "$piece_firepit", new Vector3(1f, .3f, 1f), ("Stone", 5), ("Wood", 2))),
+            With<Fireplace>(Build("fire_pit", "$piece_firepit", new Vector3(1f, .3f, 1f), ("Stone", 5), ("Wood", 2)), Fire),
         };
         Table("Hammer", pieces.Concat(parts).Prepend(repair.gameObject).ToArray());
         var hoe = ScriptableObject.CreateInstance<Recipe>();

@@ -91,6 +91,23 @@ public class J1Tests
     }
 
     [Fact]
+    public void J1_5_RightClickOnAFireFeedsItWoodFromANearbyChest()
+    {
+        using var w = Start();
+        var a = Recruit(w, new Vector3(3, 0, 2));
+        var fire = Object.Instantiate(ZNetScene.instance.GetPrefab("fire_pit"), Ground(w.Player.transform.position + new Vector3(3, 0, 6)), Quaternion.identity).GetComponent<Fireplace>();
+        var chest = Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), Ground(w.Player.transform.position + new Vector3(5, 0, 6)), Quaternion.identity).GetComponent<Container>();
+        chest.GetComponent<Piece>().SetCreator(w.Player.GetPlayerID(), null);
+        chest.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 5);
+        Click(a.Body.GetCenterPoint());
+        Click(fire.transform.position + Vector3.up * .2f, 1);
+        float fuel = fire.GetFuel();
+        for (int i = 0; i < 500 && chest.GetInventory().CountItems("$item_wood") == 5; i++) { fuel = fire.GetFuel(); Engine.Step(); }
+        Assert.Equal(4, chest.GetInventory().CountItems("$item_wood"));
+        Assert.InRange(fire.GetFuel() - fuel, .99f, 1f);
+    }
+
+    [Fact]
     public void J1_6_RightClickOnLargeMapSendsSelection()
     {
         using var w = Start();
@@ -117,6 +134,10 @@ public class J1Tests
         Press(KeyCode.X); Engine.Run(50);
         Assert.Equal("Parado", a.Status);
         Assert.True(Flat(a.transform.position - at) < 1.5f);
+        Assert.False(w.Player.IsSitting());
+        Press(KeyCode.F8);
+        Press(KeyCode.X);
+        Assert.True(w.Player.IsSitting());
     }
 
     [Fact]

@@ -71,9 +71,13 @@ public class J3Tests : System.IDisposable
     public void BOpensTheHammerCatalogAndRefusesWhileTheSurvivorIsDead()
     {
         using var w = Start();
+        w.Player.GetInventory().AddItem(Wood, 1);
+        w.Player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("LeatherScraps"), 1);
         Key(KeyCode.B);
         Assert.True(Hud.instance.m_buildUi.IsOpen());
         Assert.Contains("$piece_repair", GUI.Drawn);
+        Assert.Contains("$piece_woodfloor", GUI.Drawn);
+        Assert.Contains("Cela de madeira", GUI.Drawn);
         Key(KeyCode.B);
         Assert.False(Hud.instance.m_buildUi.IsOpen());
         Press("Terreno");

@@ -101,9 +101,7 @@ public class J7Tests
         var seman = agent.Body.GetSEMan();
         Assert.True(seman.HaveStatusEffect("Cold".GetStableHashCode()));
         Vector3 p = agent.Body.transform.position;
-        var fire = new GameObject("fire");
-        fire.transform.position = p + Vector3.right;
-        fire.AddComponent<EffectArea>().m_type = EffectArea.Type.Heat;
+        w.Player.PlacePiece(ZNetScene.instance.GetPrefab("fire_pit").GetComponent<Piece>(), p + Vector3.right, Quaternion.identity, false, false);
         Box(p + Vector3.up * 2.5f, new Vector3(20f, .2f, 20f));
         foreach (var side in new[] { Vector3.right, Vector3.left, Vector3.forward, Vector3.back })
             Box(p + side * 2f + Vector3.up, side.x != 0 ? new Vector3(.2f, 4f, 20f) : new Vector3(20f, 4f, .2f));

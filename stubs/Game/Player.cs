@@ -108,6 +108,7 @@ public class Player : Humanoid
         if (m_playerID == 0) m_playerID = UnityEngine.Random.Range(1, int.MaxValue);
         UpdateFood(0f, true);
         m_stamina = GetMaxStamina();
+        m_inventory.m_onChanged += OnInventoryChanged;
         if (!m_localPlayer && GetComponent<PlayerController>()) SetLocalPlayer();
     }
 
@@ -170,6 +171,7 @@ public class Player : Humanoid
         if (this != m_localPlayer || IsDead()) return;
         UpdateHover();
         if (Input.GetKeyDown(KeyCode.E)) Interact(m_hovering, false, Input.GetKey(KeyCode.LeftShift));
+        if (Input.GetKeyDown(KeyCode.X)) StartEmote("sit", false);
         UpdatePlacement(true, Time.deltaTime);
     }
 
@@ -643,6 +645,9 @@ public class Player : Humanoid
         UpdateKnownRecipesList();
     }
 
+    // Whatever enters the inventory becomes known.
+    void OnInventoryChanged() { foreach (ItemDrop.ItemData item in m_inventory.GetAllItems()) AddKnownItem(item); }
+
     public void AddKnownItem(ItemDrop.ItemData item)
     {
         if (item == null || !m_knownMaterial.Add(item.m_shared.m_name)) return;
@@ -655,12 +660,14 @@ public class Player : Humanoid
         if (ObjectDB.instance)
             foreach (Recipe recipe in ObjectDB.instance.m_recipes)
                 if (recipe && recipe.m_enabled && recipe.m_item && HaveRequirements(recipe, true, 1)) m_knownRecipes.Add(recipe.m_item.m_itemData.m_shared.m_name);
-        if (m_buildPieces)
-            foreach (GameObject go in m_buildPieces.m_pieces)
-            {
-                Piece piece = go ? go.GetComponent<Piece>() : null;
-                if (piece && piece.m_enabled && HaveRequirements(piece, RequirementMode.IsKnown)) m_knownRecipes.Add(piece.m_name);
-            }
+        // The pieces of every tool's table whose materials are known.
+        foreach (GameObject tool in ObjectDB.instance ? ObjectDB.instance.m_items : new List<GameObject>())
+            if (tool && tool.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_buildPieces is PieceTable table)
+                foreach (GameObject go in table.m_pieces)
+                {
+                    Piece piece = go ? go.GetComponent<Piece>() : null;
+                    if (piece && piece.m_enabled && HaveRequirements(piece, RequirementMode.IsKnown)) m_knownRecipes.Add(piece.m_name);
+                }
         UpdateAvailablePiecesList();
     }
 
