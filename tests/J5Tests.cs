@@ -121,6 +121,7 @@ public class J5Tests : System.IDisposable
         using var w = Start();
         var hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
         Assert.Contains(hammer.m_pieces, p => p.GetComponent<WoodenCell>());
+        var away = w.Player.transform.position + Vector3.back * 2;
         var cell = Cell(w, new Vector3(0, 0, 6));
         Menu(cell, "Aprisionar personagem carregado");
         Assert.True(Drawn("Selecione quem está carregando um NPC."));
@@ -130,9 +131,8 @@ public class J5Tests : System.IDisposable
         RunUntil(() => PrisonerCustody.Held(captive.Body));
         Assert.True(PrisonerCustody.PlayerHeld(captive.Body));
         Assert.True(Drawn("Prisioneiro sob custódia."));
-        var gate = cell.GetComponent<WoodenCell>().Entrance + Vector3.forward * .5f;
-        Click(KeyCode.Mouse1, gate);
-        RunUntil(() => Vector3.Distance(w.Player.transform.position, gate) < 1.3f, 500);
+        Click(KeyCode.Mouse1, away);
+        RunUntil(() => Vector3.Distance(w.Player.transform.position, away) < 1.3f, 500);
         Menu(cell, "Libertar");
         RunUntil(() => !PrisonerCustody.Held(captive.Body));
         Assert.True(Drawn("Prisioneiro libertado."));
@@ -150,7 +150,7 @@ public class J5Tests : System.IDisposable
         using var w = Start();
         foreach (var key in new[] { "ChanceIniciante", "ChanceVeterano" }) World.Plugin.Config.Bind("DialogosPrisioneiros", key, 0f).Value = 100f;
         World.Plugin.Config.Bind("DialogosPrisioneiros", "IntervaloSegundos", 0f).Value = 10f;
-        var cell = Cell(w, new Vector3(0, 0, 2.4f));
+        var cell = Cell(w, new Vector3(0, 0, 6));
         var captive = Downed(w.Player.transform.position + Vector3.right);
         BodyHealth.Of(w.Player).Carry(captive);
         Assert.True(PrisonerCustody.Place(w.Player, cell));

@@ -1,4 +1,4 @@
-// Stand-in for the game's Pathfinding class (host): straight-line paths that are blocked by solid pieces in the way, with navigation tiles that are rebuilt when poked.
+// Stand-in for the game's Pathfinding class (host): straight-line paths that are blocked by solid pieces in the way (a partial path stops short of them), with navigation tiles that are rebuilt when poked.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -48,11 +48,12 @@ public class Pathfinding : MonoBehaviour
             if (tile.m_pokeTime >= tile.m_buildTime - m_updateInterval && Time.time - tile.m_buildTime > m_updateInterval) tile.m_buildTime = Time.time;
     }
 
-    bool Blocked(Vector3 from, Vector3 to)
+    bool Blocked(Vector3 from, Vector3 to, out RaycastHit hit)
     {
         Vector3 start = from + Vector3.up * 0.5f, delta = to + Vector3.up * 0.5f - start;
         float distance = delta.magnitude;
-        return distance > 0.01f && Physics.Raycast(start, delta / distance, out RaycastHit hit, distance, s_blockMask, QueryTriggerInteraction.Ignore) && hit.collider && !hit.collider.GetComponentInParent<Door>() && !AtGoal(hit.collider, to);
+        hit = default;
+        return distance > 0.01f && Physics.Raycast(start, delta / distance, out hit, distance, s_blockMask, QueryTriggerInteraction.Ignore) && hit.collider && !hit.collider.GetComponentInParent<Door>() && !AtGoal(hit.collider, to);
     }
 
     // A solid piece the goal lies on (a portal, an altar, a helm) is where the path ends, not a block on it.
@@ -66,13 +67,15 @@ public class Pathfinding : MonoBehaviour
     public bool HavePath(Vector3 from, Vector3 to, AgentType agentType)
     {
         Tile(from, agentType); Tile(to, agentType);
-        return !Blocked(from, to);
+        return !Blocked(from, to, out _);
     }
 
     public bool GetPath(Vector3 from, Vector3 to, List<Vector3> path, AgentType agentType, bool requireFullPath = false, bool cleanup = true, bool havePartialPath = false)
     {
         path.Clear();
-        if (!HavePath(from, to, agentType)) return false;
+        if (!HavePath(from, to, agentType) && requireFullPath) return false;
+        // A partial path ends at the nearest reachable point: half a metre short of the piece in the way.
+        if (Blocked(from, to, out RaycastHit hit)) to = from + (to - from).normalized * Mathf.Max(0f, hit.distance - 0.5f);
         path.Add(from);
         path.Add(to);
         return true;
