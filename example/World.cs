@@ -16,7 +16,7 @@ public static class World
     /// <summary>The loader's part: a GameObject with Plugin added, so Awake binds the config and patches.</summary>
     public static Plugin LoadPlugin() => Plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
 
-    /// <summary>The game's part: ZNet in single player, scene prefabs, object database, zones, camera and the local player.</summary>
+    /// <summary>The game's part: ZNet in single player, scene prefabs, object database, zones with the game's Dvergr tower location, camera and the local player.</summary>
     public static Player Build(Vector3 spawn = default)
     {
         Input.SetMousePosition(new Vector3(Screen.width / 2f, Screen.height / 2f));
@@ -37,7 +37,12 @@ public static class World
         var scenePrefabs = new List<GameObject>(items) { PlayerPrefab(), Tombstone() };
         scenePrefabs.AddRange(Pieces());
         Active(new GameObject("_ZNetScene"), g => g.AddComponent<ZNetScene>().m_prefabs = scenePrefabs);
-        new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
+        var tower = new GameObject("Mistlands_GuardTower1_new");
+        tower.transform.SetParent(Prefabs.transform);
+        var asset = new SoftReferenceableAssets.AssetID(1, (ulong)tower.name.GetStableHashCode());
+        SoftReferenceableAssets.AssetID.Registry[asset] = tower;
+        Active(new GameObject("_ZoneSystem"), g => g.AddComponent<ZoneSystem>().m_locations.Add(new ZoneSystem.ZoneLocation
+            { m_name = tower.name, m_prefabName = tower.name, m_prefab = new(asset), m_biome = Heightmap.Biome.Mistlands, m_quantity = 100 }));
         new GameObject("_Game").AddComponent<Game>();
         new GameObject("_EnvMan").AddComponent<EnvMan>();
         new GameObject("_Pathfinding").AddComponent<Pathfinding>();

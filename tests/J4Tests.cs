@@ -249,6 +249,28 @@ public class J4Tests : System.IDisposable
     }
 
     [Fact]
+    public void J4_10_NaturalBaseIsBuiltAndPopulatedAtTheNearestReservedSite()
+    {
+        var log = new System.IO.StringWriter();
+        var previous = System.Console.Out;
+        System.Console.SetOut(log);
+        try
+        {
+            using var w = new Started(naturalBases: true);
+            Assert.DoesNotContain("torre Dvergr ausente", log.ToString());
+            while (Time.time < 60 && !log.ToString().Contains("Distribuição nativa concluída")) Engine.Step();
+            Assert.Contains("Reservado: ", Started.Type("squad_base_faccao listar"));
+            var site = NativeBaseLocations.Pending(ZoneSystem.instance).OrderBy(l => l.m_position.magnitude).First().m_position;
+            w.Player.transform.position = Vector3.MoveTowards(site, new Vector3(0, site.y, 0), 100);
+            while (Time.time < 300 && !log.ToString().Contains("Base ocupada:")) Engine.Step();
+            Assert.Contains("1 base(s) construídas: 1 naturais, 0 de teste.", Started.Type("squad_base_faccao listar"));
+            Assert.NotEmpty(SquadAgent.All);
+            Assert.All(SquadAgent.All, a => Assert.True(FactionBases.IsResident(a.GetComponent<ZNetView>().GetZDO())));
+        }
+        finally { System.Console.SetOut(previous); }
+    }
+
+    [Fact]
     public void J4_11_RescueCommandMovesDownedHumansNextToSurvivor()
     {
         using var w = new Started();

@@ -12,12 +12,15 @@ public sealed class Started : IDisposable
 {
     public readonly Player Player;
 
-    public Started(int frames = 60)
+    // Natural faction bases stay off unless a test asks for them: this seed reserves sites 155-160 m from the
+    // spawn, within their reach of the survivor, and they would be built in every test's world.
+    public Started(int frames = 60, bool naturalBases = false)
     {
         Engine.Reset();
         UnityEngine.Random.InitState(1);
         WorldGenerator.Initialize(1);
         World.LoadPlugin();
+        World.Plugin.Config.Bind("Bases", "Ativadas", true).Value = naturalBases;
         Player = World.Build();
         Engine.Run(frames);
     }
