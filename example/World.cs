@@ -49,7 +49,7 @@ public static class World
         new GameObject("_Console").AddComponent<Console>();
         new GameObject("_Hud").AddComponent<Hud>();
         var gui = new GameObject("_GUI").AddComponent<Canvas>().gameObject;
-        foreach (var ui in new[] { typeof(InventoryGui), typeof(Minimap), typeof(UnifiedPopup), typeof(MessageHud) }) gui.AddComponent(ui);
+        foreach (var ui in new[] { typeof(InventoryGui), typeof(Minimap), typeof(UnifiedPopup), typeof(MessageHud), typeof(TextInput) }) gui.AddComponent(ui);
         var camera = new GameObject("Main Camera") { tag = "MainCamera" };
         camera.AddComponent<Camera>();
         camera.AddComponent<GameCamera>();

@@ -213,13 +213,29 @@ public class J5Tests : System.IDisposable
         return go.AddComponent<T>();
     }
 
+    static TeleportWorld Portal(Started w, Vector3 offset)
+    {
+        var portal = Piece<TeleportWorld>(w, "portal_wood", offset, new Vector3(2, 3, .4f));
+        var trigger = new GameObject("trigger");
+        trigger.transform.SetParent(portal.transform, false);
+        var box = trigger.AddComponent<BoxCollider>();
+        (box.isTrigger, box.center, box.size) = (true, Vector3.up * 1.5f, new Vector3(1.6f, 3, .4f));
+        trigger.AddComponent<TeleportWorldTrigger>();
+        return portal;
+    }
+
     [Fact]
     public void J5_6_PortalMenuTravelsToThePortalWithTheSameTag()
     {
         using var w = Start();
-        var here = Piece<TeleportWorld>(w, "portal_wood", new Vector3(0, 0, 5), new Vector3(2, 3, .4f));
-        var there = Piece<TeleportWorld>(w, "portal_wood", new Vector3(60, 0, 60), new Vector3(2, 3, .4f));
-        here.SetText("casa");
+        var here = Portal(w, new Vector3(0, 0, 5));
+        var there = Portal(w, new Vector3(60, 0, 60));
+        Click(KeyCode.Mouse1, here.transform.position + Vector3.up * 1.5f);
+        RunUntil(() => GUI.Drawn.Contains("Alterar nome"), 500);
+        Press("Alterar nome");
+        Assert.True(TextInput.IsVisible());
+        TextInput.instance.Accept("casa");
+        Assert.Equal("casa", here.GetText());
         Click(KeyCode.Mouse1, here.transform.position + Vector3.up * 1.5f);
         RunUntil(() => GUI.Drawn.Contains("Atravessar"), 500);
         Assert.Contains("Portal", GUI.Drawn);
@@ -230,6 +246,18 @@ public class J5Tests : System.IDisposable
         RunUntil(() => GUI.Drawn.Contains("Atravessar"), 500);
         Press("Atravessar", 100);
         Assert.True(Vector3.Distance(w.Player.transform.position, there.transform.position) < 3f);
+
+        var recruit = Spawn("neutro");
+        recruit.transform.position = w.Player.transform.position + Vector3.right;
+        recruit.GetComponent<ZNetView>().GetZDO().Set("vs_recruit_agreed", true);
+        w.Player.GetInventory().AddItem(ZNetScene.instance.GetPrefab("Coins"), recruit.RecruitmentCost);
+        Assert.Equal("Companheiro recrutado!", recruit.RecruitBy(w.Player));
+        Vector3 Beside(float x) { var at = there.transform.position + new Vector3(x, 0, -.4f); at.y = WorldGenerator.instance.GetHeight(at.x, at.z); return at; }
+        recruit.transform.position = Beside(-3);
+        Click(KeyCode.Mouse0, recruit.Body.GetCenterPoint());
+        Click(KeyCode.Mouse1, Beside(3));
+        RunUntil(() => Vector3.Distance(recruit.transform.position, here.transform.position) < 3f, 500);
+        Assert.True(Vector3.Distance(recruit.transform.position, here.transform.position) < 3f);
     }
 
     [Fact]

@@ -76,10 +76,12 @@ namespace UnityEngine
             return messages[(type, name)] = found;
         }
         internal object Send(string name) => Invoke(this, Message(GetType(), name));
-        internal static object Invoke(object target, MethodInfo m)
+        // A message that takes the other collider (OnTriggerEnter).
+        internal void Send(string name, Collider arg) => Invoke(this, GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { typeof(Collider) }, null), arg);
+        internal static object Invoke(object target, MethodInfo m, params object[] args)
         {
             if (m == null) return null;
-            try { return m.Invoke(target, null); }
+            try { return m.Invoke(target, args.Length == 0 ? null : args); }
             catch (TargetInvocationException e) { Engine.Report(e.InnerException ?? e); }
             catch (Exception e) { Engine.Report(e); }
             return null;

@@ -1,4 +1,4 @@
-// Stand-in-only frame runner for the engine: Engine.Step runs one frame in Unity's order; Reset clears the scene for tests.
+// Stand-in-only frame runner for the engine: Engine.Step runs one frame in Unity's order (trigger entries after each fixed step); Reset clears the scene for tests.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -24,7 +24,7 @@ namespace UnityEngine
             {
                 fixedAccum -= Time.fixedDeltaTime;
                 Time.BeginFixed();
-                try { Run("FixedUpdate"); } finally { Time.inFixed = false; }
+                try { Run("FixedUpdate"); Physics.SendTriggerEnters(); } finally { Time.inFixed = false; }
             }
             StartPass();
             Run("Update");

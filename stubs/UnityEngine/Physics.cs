@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Physics, RaycastHit and QueryTriggerInteraction (engine): queries over the live enabled colliders by shape, layer and trigger rule.
+// Stand-in for UnityEngine.Physics, RaycastHit and QueryTriggerInteraction (engine): queries over the live enabled colliders by shape, layer and trigger rule; trigger entries.
 using System;
 using System.Collections.Generic;
 
@@ -169,6 +169,20 @@ namespace UnityEngine
         }
         public static bool GetIgnoreCollision(Collider collider1, Collider collider2) =>
             ignored.Contains((collider1, collider2)) || ignored.Contains((collider2, collider1));
+
+        // After each fixed step: a trigger's components get OnTriggerEnter once when a collider of another body first overlaps it.
+        static HashSet<(Collider, Collider)> touching = new();
+        internal static void SendTriggerEnters()
+        {
+            var live = Candidates(AllLayers, QueryTriggerInteraction.Collide);
+            var now = new HashSet<(Collider, Collider)>();
+            foreach (Collider t in live.FindAll(c => c.isTrigger))
+                foreach (Collider o in live)
+                    if (o != t && o.attachedRigidbody is Rigidbody body && body != t.attachedRigidbody && !GetIgnoreCollision(t, o)
+                        && t.Obb(out Vector3 ct, out Vector3[] ht) && o.Obb(out Vector3 co, out Vector3[] ho) && ObbOverlap(ct, ht, co, ho) && now.Add((t, o)) && !touching.Contains((t, o)))
+                        foreach (MonoBehaviour script in t.GetComponents<MonoBehaviour>()) script.Send("OnTriggerEnter", o);
+            touching = now;
+        }
 
         // Collider shapes are read from their transforms at query time, so there is nothing pending to push.
         public static void SyncTransforms() { }
