@@ -73,9 +73,13 @@ public class Pathfinding : MonoBehaviour
     public bool GetPath(Vector3 from, Vector3 to, List<Vector3> path, AgentType agentType, bool requireFullPath = false, bool cleanup = true, bool havePartialPath = false)
     {
         path.Clear();
-        if (!HavePath(from, to, agentType) && requireFullPath) return false;
-        // A partial path ends at the nearest reachable point: half a metre short of the piece in the way.
-        if (Blocked(from, to, out RaycastHit hit)) to = from + (to - from).normalized * Mathf.Max(0f, hit.distance - 0.5f);
+        Tile(from, agentType); Tile(to, agentType);
+        if (Blocked(from, to, out RaycastHit hit))
+        {
+            if (requireFullPath) return false;
+            // A partial path ends at the nearest reachable point: half a metre short of the piece in the way.
+            to = from + (to - from).normalized * Mathf.Max(0f, hit.distance - 0.5f);
+        }
         path.Add(from);
         path.Add(to);
         return true;

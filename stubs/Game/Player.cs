@@ -658,16 +658,18 @@ public class Player : Humanoid
     public void UpdateKnownRecipesList()
     {
         if (ObjectDB.instance)
+        {
             foreach (Recipe recipe in ObjectDB.instance.m_recipes)
                 if (recipe && recipe.m_enabled && recipe.m_item && HaveRequirements(recipe, true, 1)) m_knownRecipes.Add(recipe.m_item.m_itemData.m_shared.m_name);
-        // The pieces of every tool's table whose materials are known.
-        foreach (GameObject tool in ObjectDB.instance ? ObjectDB.instance.m_items : new List<GameObject>())
-            if (tool && tool.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_buildPieces is PieceTable table)
-                foreach (GameObject go in table.m_pieces)
-                {
-                    Piece piece = go ? go.GetComponent<Piece>() : null;
-                    if (piece && piece.m_enabled && HaveRequirements(piece, RequirementMode.IsKnown)) m_knownRecipes.Add(piece.m_name);
-                }
+            // The pieces of every tool's table whose materials are known.
+            foreach (GameObject tool in ObjectDB.instance.m_items)
+                if (tool && tool.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_buildPieces is PieceTable table)
+                    foreach (GameObject go in table.m_pieces)
+                    {
+                        Piece piece = go ? go.GetComponent<Piece>() : null;
+                        if (piece && piece.m_enabled && HaveRequirements(piece, RequirementMode.IsKnown)) m_knownRecipes.Add(piece.m_name);
+                    }
+        }
         UpdateAvailablePiecesList();
     }
 
