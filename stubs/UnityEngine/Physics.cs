@@ -176,11 +176,14 @@ namespace UnityEngine
         {
             var live = Candidates(AllLayers, QueryTriggerInteraction.Collide);
             var now = new HashSet<(Collider, Collider)>();
-            foreach (Collider t in live.FindAll(c => c.isTrigger))
+            foreach (Collider t in live)
+            {
+                if (!t.isTrigger || !t.Obb(out Vector3 ct, out Vector3[] ht)) continue;
                 foreach (Collider o in live)
                     if (o != t && o.attachedRigidbody is Rigidbody body && body != t.attachedRigidbody && !GetIgnoreCollision(t, o)
-                        && t.Obb(out Vector3 ct, out Vector3[] ht) && o.Obb(out Vector3 co, out Vector3[] ho) && ObbOverlap(ct, ht, co, ho) && now.Add((t, o)) && !touching.Contains((t, o)))
+                        && o.Obb(out Vector3 co, out Vector3[] ho) && ObbOverlap(ct, ht, co, ho) && now.Add((t, o)) && !touching.Contains((t, o)))
                         foreach (MonoBehaviour script in t.GetComponents<MonoBehaviour>()) script.Send("OnTriggerEnter", o);
+            }
             touching = now;
         }
 
