@@ -487,7 +487,7 @@ public sealed class BuildResources
     /// </summary>
     public bool CanBuild(Piece piece)
     {
-        if (!HasAccess || (piece.m_craftingStation && !Station))
+        if (!HasAccess || (piece.m_craftingStation && (!Station || Station.m_name != piece.m_craftingStation.m_name)))
         {
             return false;
         }
