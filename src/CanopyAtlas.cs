@@ -245,8 +245,9 @@ namespace ValheimSquad
                         // material array stay wood.
                         if (sub < alpha.Length && alpha[sub]?.Cutout == true)
                         {
-                            var scale = materials[sub].GetTextureScale("_MainTex");
-                            var offset = materials[sub].GetTextureOffset("_MainTex");
+                            var property = materials[sub].HasProperty("_MainTex") ? "_MainTex" : "_BaseMap";
+                            var scale = materials[sub].GetTextureScale(property);
+                            var offset = materials[sub].GetTextureOffset(property);
                             leaf = LeafTriangle(alpha[sub], Vector2.Scale(uv[triangles[v]], scale) + offset,
                                 Vector2.Scale(uv[triangles[v + 1]], scale) + offset,
                                 Vector2.Scale(uv[triangles[v + 2]], scale) + offset);
