@@ -501,6 +501,7 @@ namespace ValheimSquad
                     // Already seated, or heading to a seat that is still free: keep it rather than
                     // hopping to another.
                     if (runningJob == job && jobSeat && (!jobSeat.IsInUse() || baseChair == jobSeat)) return;
+                    if (!station) { job.Status = "Tarefa antiga: adicione novamente perto de uma base."; continue; }
                     Chair seatChoice = FindSeat(station);
                     if (!seatChoice) { job.Status = "Sem assento livre"; continue; }
                     StartJob(job);
