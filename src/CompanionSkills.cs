@@ -28,6 +28,7 @@ public sealed class CompanionSkills : MonoBehaviour
     private Skills skills;
     private bool ready;
     private bool dirty;
+    private bool owned;
     private float saveTimer;
     private float runTimer;
     private float swimTimer;
@@ -55,7 +56,7 @@ public sealed class CompanionSkills : MonoBehaviour
         // changes off the prefab, but the SkillDef objects inside are still shared.
         if ((skills.m_skills == null || skills.m_skills.Count == 0) && template) skills.m_skills = new List<Skills.SkillDef>(template.m_skills);
         // Set before loading and seeding because Save() below does nothing while ready is false.
-        ready = true;
+        ready = true; owned = view.IsOwner();
         var packed = view.GetZDO().GetString("vs_native_skills_v1", "");
         // A saved package always wins over seeding. Seeding happens only while the ZDO holds no
         // package.
@@ -124,6 +125,7 @@ public sealed class CompanionSkills : MonoBehaviour
         // EN: A skill with live value has front priority: no direct practice XP may change it; player or friendly assistance raises it directly.
         // PT-BR: Habilidade com valor vivo tem prioridade: nenhum XP direto de prática a altera; ajuda do jogador ou amistosa a eleva.
         if (Plugin.Ready && UnifiedSkills.Merged(type)) return;
+        Sync();
         var native = (Skills.Skill)Get.Invoke(skills, new object[] { type });
         // Status effects scale the factor before the native Skill.Raise uses it.
         body.GetSEMan()?.ModifyRaiseSkill(type, ref factor);
@@ -142,6 +144,7 @@ public sealed class CompanionSkills : MonoBehaviour
         // Only the owner writes the ZDO, and only when something changed. The key must match the
         // one Ensure reads.
         if (!ready || !dirty || !view || !view.IsValid() || !view.IsOwner()) return;
+        Sync(); if (!dirty) return;
         var package = new ZPackage(); skills.Save(package);
         view.GetZDO().Set("vs_native_skills_v1", package.GetBase64()); dirty = false;
     }
@@ -150,6 +153,7 @@ public sealed class CompanionSkills : MonoBehaviour
     {
         if (!Plugin.Ready || Time.timeScale <= 0f) return;
         Ensure(); if (!ready || body.IsDead()) return;
+        if (view && view.IsValid()) Sync();
         // The timers are cleared so practice never resumes partway through a second after the
         // companion is downed or held.
         if (BodyHealth.Incapacitated(body) || RegionLoadingGuard.Holding(body)) { runTimer = swimTimer = sneakTimer = 0f; return; }
@@ -181,6 +185,18 @@ public sealed class CompanionSkills : MonoBehaviour
         else sneakTimer = 0f;
         // Runs every two seconds, but Save returns at once unless something changed.
         saveTimer += Time.deltaTime; if (saveTimer > 2f) { saveTimer = 0f; Save(); }
+    }
+
+    // Reloads the stored levels when this machine has just become the owner.
+    private void Sync()
+    {
+        bool owner = view.IsOwner();
+        if (owner && !owned)
+        {
+            var packed = view.GetZDO().GetString("vs_native_skills_v1", "");
+            if (packed != "") { skills.Load(new ZPackage(packed)); dirty = false; }
+        }
+        owned = owner;
     }
 
     private void OnDisable() => Save();
