@@ -179,7 +179,7 @@ static class UnconsciousControls
 
 public static class MedicalPolicy
 {
-    public static bool CanExecute(bool down, bool imprisoned, bool fatal) => !fatal && down;
+    public static bool CanExecute(bool down, bool imprisoned, bool fatal) => !fatal && (down || imprisoned);
     public static bool CanCarry(bool down, bool playerPrisoner, bool carrierControlled) => down || playerPrisoner && carrierControlled;
     public static bool Automatic(bool caregiverRecruited, bool patientRecruited, bool self, bool sameFaction, bool samePatrol)
     {

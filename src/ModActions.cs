@@ -67,7 +67,7 @@ namespace ValheimSquad {public sealed partial class Plugin:BaseUnityPlugin{
  // A healer bandaging itself stays where it is; every other action makes the healer rise first.
  if(command!="Curar"||patient.Body!=healer)BodyHealth.RiseForOrder(healer);
  if(command=="Conversar"&&(NpcDialogue.InCombat(healer)||NpcDialogue.InCombat(patient.Body))){MedicalNotice("Não é possível conversar durante o combate.",healer);return;}
- if((command=="Finalizar"||command=="Inventário")&&!patient.LyingDown){MedicalNotice("Essa ação exige um personagem inconsciente ou em coma.",healer);return;}
+ if((command=="Finalizar"&&!PrisonerCustody.Held(patient.Body)||command=="Inventário")&&!patient.LyingDown){MedicalNotice("Essa ação exige um personagem inconsciente ou em coma.",healer);return;}
 if(command=="Atacar"){if(PrisonerCustody.Held(patient.Body))return;
  if(patient.SquadControlled||!HumanReputation.Intent(healer,patient.Body)){MedicalNotice("Não é possível atacar seu próprio esquadrão.",healer);return;}
  if(healer==player){ClearSurvivorCombat(player);playerOrders.Attack(patient.Body);}

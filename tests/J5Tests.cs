@@ -138,6 +138,23 @@ public class J5Tests : System.IDisposable
         Assert.True(Drawn("Prisioneiro libertado."));
     }
 
+    [Fact]
+    public void J5_5_APrisonerOnItsFeetCanBeExecuted()
+    {
+        using var w = Start();
+        var cell = Cell(w, new Vector3(0, 0, 6));
+        var captive = Downed(w.Player.transform.position + Vector3.right);
+        BodyHealth.Of(w.Player).Carry(captive);
+        Assert.True(PrisonerCustody.Place(w.Player, cell));
+        captive.State = new HealthState();
+        Engine.Run(50);
+        Assert.False(captive.LyingDown);
+        Menu(cell, "Interagir com prisioneiro");
+        Press("Executar");
+        RunUntil(() => Drawn("Personagem executado."));
+        Assert.True(Drawn("Personagem executado."));
+    }
+
     static void Answer(SquadAgent npc, int step, bool right)
     {
         var st = new[] { 0, 1 }.Select(v => PrisonDialogueStory.Build(npc.FactionId, v, step)).First(x => x.Answers.All(GUI.Drawn.Contains));
