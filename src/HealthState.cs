@@ -197,6 +197,8 @@ namespace ValheimSquad
         {
             if (Fatal || damage <= 0f) return;
             Prepare();
+            // With no stored bleed there is nothing for the older rescales to convert.
+            if (BleedRevision < 2 && Bleed <= 0f) BleedRevision = 2;
             Resilience = ClampSkill(resilience);
             // Cutting is clamped to 0..damage so the blunt share is never negative.
             cutting = Math.Max(0f, Math.Min(damage, cutting));
