@@ -132,9 +132,9 @@ internal static class HouseBuilding
     if (!corridor) { parts.Clear(); return; }
     foreach (float x in new[] { -1.5f, 1.5f }) { FrameFloor(corridor, x, 0, -halfLength); FrameFloor(corridor, x, 1, -halfLength); }
     FrameFloor(gate, 0, 0, -halfLength);
-    // Centre posts skip the rows next to the chimney. In the small house they also skip the front
+    // Centre posts skip the rows next to the chimney. They also skip the front
     // row, where the gate stands.
-    for (int z = -halfLength; z <= halfLength; z += hearthIncluded ? 2 : 4) if (Mathf.Abs(z - doorZ) != 1 && (!hearthIncluded || z != -halfLength)) { FrameFloor(post, 0, 0, z); FrameFloor(post, 0, 2, z); }
+    for (int z = -halfLength; z <= halfLength; z += hearthIncluded ? 2 : 4) if (Mathf.Abs(z - doorZ) != 1 && z != -halfLength) { FrameFloor(post, 0, 0, z); FrameFloor(post, 0, 2, z); }
     foreach (int z in new[] { -halfLength, halfLength })
     {
       for (int x = -3; x <= 3; x += 2)

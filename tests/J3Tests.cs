@@ -205,6 +205,20 @@ public class J3Tests : System.IDisposable
     }
 
     [Fact]
+    public void TheHallLeavesItsDoubleGateOpen()
+    {
+        using var w = Start();
+        w.Player.GetInventory().AddItem(Wood, 2000);
+        var at = Highland(w);
+        Choose(w, "Grande Salão");
+        Click(Ground(at.x + 6f, at.z));
+        Assert.True(Drawn("Grande Salão concluído."));
+        var gate = Piece.s_allPieces.Single(p => p && p.name.StartsWith("wood_gate(Clone)")).transform.position;
+        Assert.DoesNotContain(Piece.s_allPieces, p => p && p.name.StartsWith("wood_pole2(Clone)")
+            && p.transform.position.y >= gate.y && Vector3.ProjectOnPlane(p.transform.position - gate, Vector3.up).magnitude < .5f);
+    }
+
+    [Fact]
     public void PocoNivelarLevelsTheFloorOfANearbyPitOnly()
     {
         using var w = Start();
