@@ -144,7 +144,8 @@ public sealed class FiniteOre : MonoBehaviour
         // Other hits are simply dropped. Since the patch skips the game's Damage, the rock then
         // takes no damage at all.
         if (hit?.GetAttacker() is not Humanoid body || !body || !HumanFactions.PlayerSide(body) || hit.m_damage.m_pickaxe <= 0 || BodyHealth.Incapacitated(body)) return;
-        if (!EnsureReserve() || !view.IsOwner()) return;
+        if (!EnsureReserve()) return;
+        RemoteSimulation.Own(rock); if (!view.IsOwner()) return;
         var block = OrderBlock(body); if (block != null) { Notice(body, block); return; }
         if (body.GetCurrentWeapon() is not { } tool || (tool.m_shared.m_damages.m_pickaxe <= 0 || tool.m_shared.m_useDurability && tool.m_durability <= 0)) return;
         if (!hit.CheckToolTier(source.m_minToolTier)) { Notice(body, "Precisa de uma picareta de categoria superior"); return; }
