@@ -195,7 +195,7 @@ namespace ValheimSquad {
       if(ship?!StrategicSailing.InRange(body,ship):station?!station.InUseDistance(body):distance>reach) {
         // When navigation has given up, the order ends and shows the navigator's reason.
         if(!nav.Active&&(nav.Status.StartsWith("Sem caminho")||nav.Status.StartsWith("Caminho bloqueado")||
-          nav.Status.StartsWith("Nado bloqueado"))){Status=nav.Status;target=null;return;}
+          nav.Status.StartsWith("Nado bloqueado"))){Status=nav.Status;target=null;followFallenWood=false;return;}
         // Only moving or collider-based targets repath every 2 s; the others only when navigation
         // stops.
         if(!nav.Active||((melee||drop||woodCollider||grave||ship)&&repath<=0)) { repath=2f; nav.Move(destination); }
