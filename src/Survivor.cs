@@ -17,7 +17,7 @@ public int Level=>Mathf.Max(1,Mathf.RoundToInt((Strength+Athletics+Toughness+Com
 public int Cost(int scale)=>RecruitPricing.Calculate(Level,scale); }
 public sealed class Individual:MonoBehaviour {
 const string Key="vs_attributes_v1"; public Attributes Data {get;private set;}
-Character body; ZNetView view; float baseRunDrain=10f; bool mergingSkills; Vector3 last; float save;
+Character body; ZNetView view; float baseRunDrain=10f; bool mergingSkills; Vector3 last; float save; bool owned;
 static readonly System.Reflection.FieldInfo RunDrain=AccessTools.Field(typeof(Player),"m_runStaminaDrain");
 /// <summary>
 /// Without loaded Data this counts as Athletics 1; the companion food bonus is added on top.
@@ -31,7 +31,8 @@ void Start()=>Ensure();
 /// <summary>
 /// Callers must still check Data for null, because an invalid net view leaves it unloaded.
 /// </summary>
-public void Ensure() { if(Data!=null) { MergeSkills(); return; } if(!view||!view.IsValid()) return;
+public void Ensure() { if(Data!=null&&view&&view.IsValid()&&view.IsOwner()!=owned) { owned=view.IsOwner(); if(owned) Data=null; }
+  if(Data!=null) { MergeSkills(); return; } if(!view||!view.IsValid()) return; owned=view.IsOwner();
   // Players keep their attributes in m_customData and other bodies in their ZDO. An empty string
   // means nothing is stored yet.
   Player player=body as Player; string json; json=player&&player.m_customData.TryGetValue(Key,out string v)?v:view.GetZDO().GetString(Key,"");
