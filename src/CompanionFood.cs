@@ -19,6 +19,7 @@ public sealed class CompanionFood : MonoBehaviour
     private Humanoid body;
     private ZNetView view;
     private bool loaded;
+    private bool owned;
     private float tick;
     private float save;
     private float eitrDelay;
@@ -62,9 +63,16 @@ public sealed class CompanionFood : MonoBehaviour
     /// </summary>
     public void Ensure()
     {
+        // A machine that has just become the owner reads the stored meals again.
+        if (loaded && view && view.IsValid() && view.IsOwner() != owned)
+        {
+            owned = view.IsOwner();
+            if (owned) { loaded = false; Foods.Clear(); }
+        }
         if (loaded || !view || !view.IsValid() || !ObjectDB.instance) return;
 
         loaded = true;
+        owned = view.IsOwner();
         var text = view.GetZDO().GetString(Key);
         if (string.IsNullOrEmpty(text))
         {

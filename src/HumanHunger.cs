@@ -15,7 +15,7 @@ namespace ValheimSquad
         static ConfigEntry<int> prisonerMinimum;
         Humanoid body;
         ZNetView view;
-        bool loaded;
+        bool loaded,owned;
         float tick,save,autoTimer;
         public float Value{get;private set;}=300;
         public static void Configure(ConfigFile config)
@@ -44,9 +44,10 @@ namespace ValheimSquad
         void Awake(){body=GetComponent<Humanoid>();view=GetComponent<ZNetView>();}
         public void Ensure()
         {
-            // Loads at most once, and only once the view is valid.
+            // Loads once the view is valid, and again when this machine has just become the owner.
+            if(loaded&&view&&view.IsValid()&&view.IsOwner()!=owned){owned=view.IsOwner();if(owned)loaded=false;}
             if(loaded||!view||!view.IsValid())return;
-            loaded=true;
+            loaded=true;owned=view.IsOwner();
             // Players keep the value in custom data, other bodies in their ZDO. Unparsable text
             // resets to 300.
             string text=body is Player player&&player.m_customData.TryGetValue(Key,out string custom)?custom:view.GetZDO().GetString(Key);
