@@ -146,7 +146,7 @@ namespace ValheimSquad
             if (target == null) target = __instance.GetComponent<MonsterAI>()?.GetTargetCreature();
             if (BodyHealth.Incapacitated(__instance) ||
                 BodyHealth.IsResting(__instance) ||
-                (bool)(BodyHealth.Of(__instance)?.Passenger) ||
+                BodyHealth.Of(__instance)?.Passenger ||
                 BodyHealth.Incapacitated(target))
             {
                 __result = false;

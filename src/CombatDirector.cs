@@ -50,7 +50,7 @@ namespace ValheimSquad
             if (actor.InAttack() && strikes.TryGetValue(actor, out Strike memory)
                 && Time.time - memory.Time < 10 && memory.Victim) return memory.Victim;
             Character companionTarget = actor.GetComponent<SquadAgent>()?.CombatTarget;
-            return companionTarget ?? (actor.GetComponent<MonsterAI>() as BaseAI)?.GetTargetCreature();
+            return companionTarget ?? actor.GetComponent<MonsterAI>()?.GetTargetCreature();
         }
 
         internal static bool Alive(Character c) {
@@ -164,7 +164,7 @@ namespace ValheimSquad
         /// </summary>
         static bool Prefix(Humanoid __instance, Character __0, ref bool __result, out bool __state)
         {
-            Character preferred = __0 ?? (__instance.GetComponent<MonsterAI>() as BaseAI)?.GetTargetCreature();
+            Character preferred = __0 ?? __instance.GetComponent<MonsterAI>()?.GetTargetCreature();
             __state = CombatDirector.Manages(__instance, preferred);
             if (preferred && CombatPosture.Blocking(__instance)) { __result = false; return false; }
             if (__state && !CombatDirector.CanAttack(__instance, preferred)) { __result = false; return false; }
@@ -175,7 +175,7 @@ namespace ValheimSquad
             // Only attacks that actually started are remembered and paced.
             if (!__result) return;
             Character victim = __0 ?? __instance.GetComponent<SquadAgent>()?.CombatTarget
-                ?? (__instance.GetComponent<MonsterAI>() as BaseAI)?.GetTargetCreature();
+                ?? __instance.GetComponent<MonsterAI>()?.GetTargetCreature();
             CombatDirector.RememberStrike(__instance, victim);
             if (__state) CombatDirector.Commit(__instance, victim);
         }

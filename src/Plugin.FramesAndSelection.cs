@@ -95,9 +95,9 @@ public sealed partial class Plugin : BaseUnityPlugin {
   }catch(Exception error){Logger.LogError("Falha ao criar humano: "+error);}    
  }
  void TryEncounter(){
-  var positions=new List<Vector3>{((Component)player).transform.position};
-  foreach(var agent in SquadAgent.All) if(agent && agent.Recruited && !((Character)agent.Body).IsDead() &&
-   !positions.Any(p=>(p-((Component)agent).transform.position).sqrMagnitude<128f*128f)) positions.Add(((Component)agent).transform.position);
+  var positions=new List<Vector3>{player.transform.position};
+  foreach(var agent in SquadAgent.All) if(agent && agent.Recruited && !agent.Body.IsDead() &&
+   !positions.Any(p=>(p-agent.transform.position).sqrMagnitude<128f*128f)) positions.Add(agent.transform.position);
   // Round-robin over the player and recruits more than 128 m from every earlier origin. With three
   // such origins, successive calls use origin 0, 1, 2, 0 and so on.
   var origin=positions[encounterOrigin++%positions.Count];
@@ -116,9 +116,9 @@ public sealed partial class Plugin : BaseUnityPlugin {
   int faction=FactionSpawns.PickPatrol(biome);
   if(faction==0) return;
   int activePatrols=SquadAgent.All.Count(a=>a && !a.BaseResident &&
-   !FactionBases.IsResident(((Component)a).GetComponent<ZNetView>()?.GetZDO()) &&
-   EncounterPolicy.OccupiesSlot(!((Character)a.Body).IsDead(),a.Recruited,PrisonerCustody.Held(a.Body)) &&
-   Vector3.Distance(((Component)a).transform.position,origin)<180f);
+   !FactionBases.IsResident(a.GetComponent<ZNetView>()?.GetZDO()) &&
+   EncounterPolicy.OccupiesSlot(!a.Body.IsDead(),a.Recruited,PrisonerCustody.Held(a.Body)) &&
+   Vector3.Distance(a.transform.position,origin)<180f);
   // At most 15 live patrol members within 180 m. With 10 active and 8 open slots, 5 may spawn.
   available=Mathf.Min(available,15-activePatrols);
   int size=FactionSpawns.Size(faction,available);

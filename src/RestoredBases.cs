@@ -554,7 +554,7 @@ internal static class RestoredBaseCommand
                 args.Context.AddString(model.Key + ": " + model.Label + " • " + model.Parts.Length + " peças");
             return;
         }
-        if (!Plugin.Ready || !(bool)Plugin.Instance)
+        if (!Plugin.Ready || !Plugin.Instance)
         {
             args.Context.AddString("Entre em um mundo singleplayer.");
             return;
