@@ -208,7 +208,7 @@ namespace ValheimSquad
             // One memory is kept per monster in a weak table, so it disappears with the monster.
             // Validity is checked again when the memory is read.
             threats.GetValue(__instance, _ => new ThreatMemory<Character>(
-                attacker => Valid(creature, attacker))).Record(__1, Time.time, 4);
+                attacker => Valid(creature, attacker))).Record(__1, Time.time, PrioritySeconds);
         }
 
         internal static Character Current(MonsterAI creature)
