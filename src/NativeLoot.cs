@@ -157,9 +157,7 @@ namespace ValheimSquad
                 // destino final esteja próximo na horizontal.
                 if (mapSegment != null && Distance(mapDestination, position, true) > 2f)
                 {
-                    var segment = mapSegment;
-                    var final = mapDestination;
-                    MoveMap(final, segment);
+                    MoveMap(mapDestination, mapSegment);
                 }
                 else { Stop("Destino alcançado"); return; }
             }
