@@ -117,12 +117,12 @@ public sealed class Defense:MonoBehaviour
             if(look.sqrMagnitude>0&&turnedFrame!=Time.frameCount)
             {
                 turnedFrame=Time.frameCount;
-                var q=Quaternion.RotateTowards(body.transform.rotation,Quaternion.LookRotation(look,Vector3.up),360*Time.deltaTime);
-                body.transform.rotation=q;
+                var rotation=Quaternion.RotateTowards(body.transform.rotation,Quaternion.LookRotation(look,Vector3.up),360*Time.deltaTime);
+                body.transform.rotation=rotation;
                 var rb=body.GetComponent<Rigidbody>();
                 // A non-kinematic rigidbody gets the same rotation so the physics step keeps the
                 // turn.
-                if(rb&&!rb.isKinematic)rb.rotation=q;
+                if(rb&&!rb.isKinematic)rb.rotation=rotation;
             }
             // The actor faces the enemy during the reaction delay but only blocks from readyAt on.
             if(Time.time<readyAt)return false;

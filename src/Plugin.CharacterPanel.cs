@@ -149,7 +149,7 @@ namespace ValheimSquad {
     Rect rect=GUILayoutUtility.GetRect(w,27,GUILayout.Width(w),GUILayout.Height(27));PanelFill(rect,new Color(.13f,.14f,.13f));GUI.Label(rect,new GUIContent(effect.m_icon?"":tip+" "+time,tip+(time!=""?" • "+time:"")),effectChipStyle);CharacterTip(rect,tip+(time!=""?" • "+time:""));
     // Sprite rect is converted to 0–1 texture coordinates so atlas sprites draw only their own
     // region.
-    if(effect.m_icon){Sprite icon=effect.m_icon;Rect rect2=icon.textureRect;Texture2D texture=icon.texture;GUI.DrawTextureWithTexCoords(new Rect(rect.x+3,rect.y+3,21,21),texture,new Rect(rect2.x/texture.width,rect2.y/texture.height,rect2.width/texture.width,rect2.height/texture.height));GUI.Label(new Rect(rect.x+27,rect.y+4,rect.width-29,19),time,compactStatStyle);}
+    if(effect.m_icon){Sprite icon=effect.m_icon;Rect spriteRect=icon.textureRect;Texture2D texture=icon.texture;GUI.DrawTextureWithTexCoords(new Rect(rect.x+3,rect.y+3,21,21),texture,new Rect(spriteRect.x/texture.width,spriteRect.y/texture.height,spriteRect.width/texture.width,spriteRect.height/texture.height));GUI.Label(new Rect(rect.x+27,rect.y+4,rect.width-29,19),time,compactStatStyle);}
     GUILayout.Space(5);rowWidth+=w+5;
    }GUILayout.FlexibleSpace();
    GUILayout.EndHorizontal();

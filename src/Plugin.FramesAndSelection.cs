@@ -248,16 +248,16 @@ public sealed partial class Plugin : BaseUnityPlugin {
   ((contextTarget || contextBed || contextPrison) && contextRect.Contains(mouse)) || HealthHudBounds().Contains(mouse) ||
   SquadHudContains(mouse) || (CharacterPanelVisible && CharacterPanelBounds().Contains(mouse)) ||
   NativeInventoryBridge.PointerOnWindow();}
- void CycleMovement(bool reverse=false){var c=CommandUnits(); if(c.Length==0)return;
-  Character reference=IsSquad(selected)?selected:c[0];bool walking=RequestedMode(reference)==MovementMode.Walk;
+ void CycleMovement(bool reverse=false){var commanded=CommandUnits(); if(commanded.Length==0)return;
+  Character reference=IsSquad(selected)?selected:commanded[0];bool walking=RequestedMode(reference)==MovementMode.Walk;
   // mixRunning reads SyncPace before it is overwritten. Running with SyncPace off becomes Walk
   // with SyncPace on. Running with SyncPace on becomes Normal with SyncPace off. Walk becomes
   // Normal with SyncPace on, closing the cycle; reverse runs it backwards.
   bool mixRunning=!walking && SyncPace.Value;
   SyncPace.Value=reverse?!walking:!mixRunning;
   MovementMode target=(reverse?!mixRunning:walking || mixRunning)?MovementMode.Normal:MovementMode.Walk;
-  foreach(var x in c){if(x==player)playerNav.Mode=target; else x.GetComponent<SquadAgent>().Mode=target;}
-  SquadPace.Bind(c);
+  foreach(var x in commanded){if(x==player)playerNav.Mode=target; else x.GetComponent<SquadAgent>().Mode=target;}
+  SquadPace.Bind(commanded);
  }
  Rect DragRect(){Vector2 mouse=new Vector2(Input.mousePosition.x,Screen.height-Input.mousePosition.y);
   return Rect.MinMaxRect(Mathf.Min(dragStart.x,mouse.x),Mathf.Min(dragStart.y,mouse.y),Mathf.Max(dragStart.x,mouse.x),Mathf.Max(dragStart.y,mouse.y));}

@@ -364,12 +364,12 @@ namespace ValheimSquad
             if (attributes == null) { return; }
             var (low, high) = FactionRules.PatrolExperience(biome, slot == 0);
             float experience = UnityEngine.Random.Range(low, high + 1);
-            float V(float factor = 1f) =>
+            float Roll(float factor = 1f) =>
                 Mathf.Clamp(experience * factor + UnityEngine.Random.Range(-3f, 3f), 1f, 100f);
-            attributes.Strength = V(shape == PatrolRole.Merchant ? .8f : shape == PatrolRole.Heavy ? 1.1f : 1f);
-            attributes.Athletics = V(); attributes.Toughness = V();
-            attributes.Combat = V(shape == PatrolRole.Merchant ? .8f : 1f);
-            attributes.Defense = V();
+            attributes.Strength = Roll(shape == PatrolRole.Merchant ? .8f : shape == PatrolRole.Heavy ? 1.1f : 1f);
+            attributes.Athletics = Roll(); attributes.Toughness = Roll();
+            attributes.Combat = Roll(shape == PatrolRole.Merchant ? .8f : 1f);
+            attributes.Defense = Roll();
             attributes.UnifiedRevision = 1;
             // Stamina and health are filled to the new maximums after the stats change.
             attributes.Stamina = holder.MaxStamina;
@@ -1274,9 +1274,9 @@ namespace ValheimSquad
             foreach (SquadAgent other in All)
             {
                 if (!other || other == this || !other.Body || !other.view || !other.view.IsValid()) { continue; }
-                ZDO v = other.view.GetZDO();
-                if (v.GetString("vs_world_group", "") != id &&
-                    (home == "" || v.GetString("vs_base_home", "") != home)) { continue; }
+                ZDO otherZdo = other.view.GetZDO();
+                if (otherZdo.GetString("vs_world_group", "") != id &&
+                    (home == "" || otherZdo.GetString("vs_base_home", "") != home)) { continue; }
                 string name = Individual.Of(other.Body)?.Data?.Name;
                 if (!string.IsNullOrEmpty(name)) { used.Add(name); }
             }
