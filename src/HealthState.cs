@@ -252,14 +252,14 @@ namespace ValheimSquad
             float nextTotal = 0f, longest = 0f;
             for (int i = 0; i < 6; i++)
             {
-                float part = PartBleed[i];
+                float rate = PartBleed[i];
                 // Each wound's bleed rate falls linearly over time, so the blood
                 // lost in this interval is the integral of that falling rate.
-                float next = Math.Max(0f, part - seconds * 0.002f);
-                float cyclesUntilExhausted = Math.Min(seconds, part / 0.002f);
-                longest = Math.Max(longest, cyclesUntilExhausted);
+                float next = Math.Max(0f, rate - seconds * 0.002f);
+                float bleedingSeconds = Math.Min(seconds, rate / 0.002f);
+                longest = Math.Max(longest, bleedingSeconds);
                 // With a bleed of 0.5 over 10 s: 5 - 0.1 = 4.9 blood lost, and 0.48 remains.
-                Blood -= part * cyclesUntilExhausted - 0.001f * cyclesUntilExhausted * cyclesUntilExhausted;
+                Blood -= rate * bleedingSeconds - 0.001f * bleedingSeconds * bleedingSeconds;
                 if (Blood <= -100f) Fatal = true;
                 PartBleed[i] = next;
                 nextTotal += next;

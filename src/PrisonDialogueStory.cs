@@ -72,16 +72,16 @@ namespace ValheimSquad
             variant = ((variant % 2) + 2) % 2;
             // Steps outside 0–3 clamp, so a step of 7 gives the last question again.
             step = Math.Max(0, Math.Min(3, step));
-            var answers = profiles[faction];
+            var profile = profiles[faction];
             var position = positions[variant][step];
             var choices = new string[4];
             int wrong = 0;
             // Example: with variant 0, step 1 and position 2, slots 0 and 1 take wrongA[1][0] and
-            // wrongA[1][1]. Slot 2 takes answers[3], and slot 3 takes wrongA[1][2].
+            // wrongA[1][1]. Slot 2 takes profile[3], and slot 3 takes wrongA[1][2].
             for (int i = 0; i < 4; i++)
-                choices[i] = i == position ? answers[step * 2 + 1]
+                choices[i] = i == position ? profile[step * 2 + 1]
                     : (variant == 0 ? wrongA : wrongB)[step][wrong++];
-            var prompt = answers[step * 2];
+            var prompt = profile[step * 2];
             var prefix = "Ainda preciso entender uma coisa. ";
             // Only the prompt and the prefix pass through translate. The answers are returned as
             // stored.

@@ -173,15 +173,15 @@ namespace ValheimSquad
             if (__0.GetComponent<SquadAgent>() ||
                 (Plugin.Instance.IsInspectedExternal(__0)))
             { __result = false; return false; }
-            var wildlife = __0.GetComponent<SquadAgent>();
-            if (!wildlife)
+            var agent = __0.GetComponent<SquadAgent>();
+            if (!agent)
             {
                 // Other characters are forced visible only when a world name is wanted. Otherwise
                 // the game's own test decides.
                 if (Plugin.Instance.WantsWorldName(__0)) { __result = true; return false; }
                 return true;
             }
-            __result = !wildlife.Recruited && Plugin.Instance.WantsWorldName(__0);
+            __result = !agent.Recruited && Plugin.Instance.WantsWorldName(__0);
             return false;
         }
     }

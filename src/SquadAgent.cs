@@ -353,9 +353,9 @@ namespace ValheimSquad
             }
             // Biome is clamped to 0–7 before the experience lookup.
             biome = Mathf.Clamp(biome, 0, 7);
-            PatrolRole shape = FactionEquipment.Role(FactionId, slot, tier);
+            PatrolRole role = FactionEquipment.Role(FactionId, slot, tier);
             zdo.Set("vs_equipment_tier", tier);
-            zdo.Set("vs_patrol_role", (int)shape);
+            zdo.Set("vs_patrol_role", (int)role);
             zdo.Set("vs_spawn_profile", true);
 
             Individual holder = Individual.Of(Body);
@@ -366,9 +366,9 @@ namespace ValheimSquad
             float experience = UnityEngine.Random.Range(low, high + 1);
             float Roll(float factor = 1f) =>
                 Mathf.Clamp(experience * factor + UnityEngine.Random.Range(-3f, 3f), 1f, 100f);
-            attributes.Strength = Roll(shape == PatrolRole.Merchant ? .8f : shape == PatrolRole.Heavy ? 1.1f : 1f);
+            attributes.Strength = Roll(role == PatrolRole.Merchant ? .8f : role == PatrolRole.Heavy ? 1.1f : 1f);
             attributes.Athletics = Roll(); attributes.Toughness = Roll();
-            attributes.Combat = Roll(shape == PatrolRole.Merchant ? .8f : 1f);
+            attributes.Combat = Roll(role == PatrolRole.Merchant ? .8f : 1f);
             attributes.Defense = Roll();
             attributes.UnifiedRevision = 1;
             // Stamina and health are filled to the new maximums after the stats change.
@@ -376,7 +376,7 @@ namespace ValheimSquad
             holder.Apply();
             Body.SetHealth(Body.GetMaxHealth());
             holder.Save();
-            CompanionSkills.Of(Body)?.SeedPatrol(experience, shape);
+            CompanionSkills.Of(Body)?.SeedPatrol(experience, role);
             ApplyIdentity();
         }
 
