@@ -525,16 +525,16 @@ namespace ValheimSquad
         private bool PickHarvest(Job job, CraftingStation station)
         {
             Inventory inventory = Body.GetInventory();
-            var wood = inventory.GetAllItems().Where(i => i.m_shared.m_name == job.Resource).ToArray();
+            var carried = inventory.GetAllItems().Where(i => i.m_shared.m_name == job.Resource).ToArray();
             // Carrying none of the resource ends any delivery.
-            if (wood.Length == 0) job.Delivering = false;
+            if (carried.Length == 0) job.Delivering = false;
             if (!job.Harvesting && !job.Delivering)
             {
                 job.Stock = BuildResources.WorkChests(station).Sum(c => c.GetInventory().CountItems(job.Resource));
                 if (job.Stock >= job.Goal) { job.Status = "Meta atingida"; return false; }
                 if (!BuildResources.WorkChests(station, false).Any()) { job.Status = "Sem baús disponíveis"; return false; }
             }
-            var wanted = wood.FirstOrDefault() ?? ResourceItem(job.Resource);
+            var wanted = carried.FirstOrDefault() ?? ResourceItem(job.Resource);
             float weight = inventory.GetTotalWeight(), capacity = StrengthCapacity.For(Body);
             // Full at 85% of carry capacity (capacity 300 means full at 255), or when one more
             // unit would not fit by slot or by weight. With no item to test against, full only
@@ -543,8 +543,8 @@ namespace ValheimSquad
             if (job.Delivering || full)
             {
                 // Full yet carrying none of this resource, so delivering cannot free space.
-                if (wood.Length == 0) { job.Harvesting = false; job.Status = "Inventário cheio"; return false; }
-                return Deliver(job, station, wood);
+                if (carried.Length == 0) { job.Harvesting = false; job.Status = "Inventário cheio"; return false; }
+                return Deliver(job, station, carried);
             }
             ItemDrop nearbyItem = null;
             // Loose drops within 8 m come before cutting; the whole stack must fit by slot and
@@ -559,18 +559,18 @@ namespace ValheimSquad
             // Keep the running order, unless it is cutting and a loose drop has turned up, which
             // takes precedence.
             if (runningJob == job && (jobOrders?.Active ?? false) && (jobDrop || !nearbyItem)) return true;
-            Collider tree = nearbyItem ? null : FindHarvest(job, station);
-            if (!nearbyItem && !tree)
+            Collider source = nearbyItem ? null : FindHarvest(job, station);
+            if (!nearbyItem && !source)
             {
                 // No sources left but some are carried, so deliver what there is.
-                if (wood.Length != 0) return Deliver(job, station, wood);
+                if (carried.Length != 0) return Deliver(job, station, carried);
                 job.Harvesting = false;
                 job.Status = "Sem recurso disponível";
                 return false;
             }
             job.Harvesting = true; StartJob(job);
             if (nearbyItem) { jobDrop = nearbyItem; jobOrders.Collect(nearbyItem); }
-            else jobOrders.Set(tree, tree.bounds.center);
+            else jobOrders.Set(source, source.bounds.center);
             return true;
         }
 
