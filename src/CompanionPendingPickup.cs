@@ -28,9 +28,9 @@ internal static class CompanionPendingPickup
             return false;
         }
 
-        var zdo = __instance.GetComponent<ZNetView>();
+        var view = __instance.GetComponent<ZNetView>();
         // While the item cannot be picked up yet, the invoke keeps running and retries.
-        if (!zdo || !zdo.IsValid() || !__instance.CanPickup()) return false;
+        if (!view || !view.IsValid() || !__instance.CanPickup()) return false;
 
         __instance.CancelInvoke("PickupUpdate");
         // Loads the networked item state first so the pickup uses current stack data.
@@ -38,7 +38,7 @@ internal static class CompanionPendingPickup
         Pickup(body, __instance.gameObject);
 
         // Grava o estado do que restou do item após a coleta.
-        if (__instance && zdo && zdo.IsValid()) Save.Invoke(__instance, null);
+        if (__instance && view && view.IsValid()) Save.Invoke(__instance, null);
         return false;
 
         static void Pickup(Humanoid requester, GameObject item)

@@ -69,7 +69,7 @@ static class NearbyInputAvailable
   // Only a failed check on the acting inventory while a stock is open is widened. A success is
   // never turned into a failure.
   if(__result||CraftingStock.Current==null||__instance!=CraftingStock.Current.ActorInventory)return;
-  ItemDrop.ItemData ignored=null; CraftingStock.Find(__instance,__0,-1,__1,ref ignored);__result=ignored!=null;
+  ItemDrop.ItemData found=null; CraftingStock.Find(__instance,__0,-1,__1,ref found);__result=found!=null;
  }
 }
 }

@@ -43,9 +43,9 @@ namespace ValheimSquad
             string token = "$skill_" + type.ToString().ToLowerInvariant();
             // Magic skills get a fixed label. Other skills use the localized token, or the raw
             // enum name when no localization exists.
-            string fallback = MagicSkills.IsMagic(type) ? "Magia" :
+            string label = MagicSkills.IsMagic(type) ? "Magia" :
                 Localization.instance != null ? Localization.instance.Localize(token) : type.ToString();
-            Plugin.Instance?.SkillNotice(actor, fallback, Mathf.FloorToInt(level));
+            Plugin.Instance?.SkillNotice(actor, label, Mathf.FloorToInt(level));
         }
 
         public static void Advanced(Character actor, string skill, float before, float after)

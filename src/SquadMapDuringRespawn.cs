@@ -24,10 +24,10 @@ namespace ValheimSquad
         static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
         {
             var dead = AccessTools.Method(typeof(Character), "IsDead");
-            var ui = AccessTools.Method(typeof(SquadMapDuringRespawn), nameof(DeadForMap));
+            var deadForMap = AccessTools.Method(typeof(SquadMapDuringRespawn), nameof(DeadForMap));
             foreach (var instruction in instructions)
             {
-                if (instruction.Calls(dead)) { instruction.opcode = System.Reflection.Emit.OpCodes.Call; instruction.operand = ui; }
+                if (instruction.Calls(dead)) { instruction.opcode = System.Reflection.Emit.OpCodes.Call; instruction.operand = deadForMap; }
                 yield return instruction;
             }
         }
