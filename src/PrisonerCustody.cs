@@ -129,8 +129,8 @@ namespace ValheimSquad
             // again.
             view.GetZDO().Set("vs_prison_released_from", anchor);
             BodyHealth.Of(patient)?.LeaveCustodyBed();
-            var visual = patient.GetComponent<PrisonerCustody>();
-            if (visual) visual.cellPose = ZDOID.None;
+            var custody = patient.GetComponent<PrisonerCustody>();
+            if (custody) custody.cellPose = ZDOID.None;
             // Only a living, non-fatal body is moved to the cell entrance.
             if (cell && !patient.IsDead() && BodyHealth.Of(patient)?.State.Fatal != true)
                 BodyHealth.Of(patient)?.PlaceInCell(cell.Entrance, cell.transform.rotation);
@@ -189,12 +189,12 @@ namespace ValheimSquad
                 if (!handling.State.Down && (transform.position - cell.Inside).sqrMagnitude > 0.04f)
                 {
                     transform.position = cell.Inside;
-                    var body = GetComponent<Rigidbody>();
-                    if (body)
+                    var physicsBody = GetComponent<Rigidbody>();
+                    if (physicsBody)
                     {
-                        body.position = cell.Inside;
+                        physicsBody.position = cell.Inside;
                         // Velocity is written only on non-kinematic bodies.
-                        if (!body.isKinematic) body.linearVelocity = Vector3.zero;
+                        if (!physicsBody.isKinematic) physicsBody.linearVelocity = Vector3.zero;
                     }
                 }
                 return;
@@ -281,7 +281,7 @@ namespace ValheimSquad
                 var body = ZDOMan.instance.GetZDO(prisoner);
                 if (body == null) return true; // remote data may not have streamed yet
                 var cell = view.GetZDO().m_uid;
-                var another = body.GetZDOID("vs_prison_anchor");
+                var prisonerAnchor = body.GetZDOID("vs_prison_anchor");
                 var instance = ZNetScene.instance ? ZNetScene.instance.FindInstance(prisoner) : null;
                 bool carried = instance && BodyHealth.Of(instance.GetComponent<Character>())?.Carrier != null;
                 // A carried or freed prisoner does not occupy the cell.
@@ -289,7 +289,7 @@ namespace ValheimSquad
                 // A missing health value counts as alive.
                 bool alive = body.GetFloat("health", 1f) > 0f;
                 // Restore a lost link to a nearby prisoner while this cell is owned here.
-                if (PrisonLinkRules.Restore(another == ZDOID.None,
+                if (PrisonLinkRules.Restore(prisonerAnchor == ZDOID.None,
                     body.GetZDOID("vs_prison_released_from") == cell,
                     (body.GetPosition() - transform.position).sqrMagnitude <= 16f,
                     alive, carried) && view.IsOwner())
@@ -300,7 +300,7 @@ namespace ValheimSquad
                 }
                 // Otherwise the cell is occupied only by a living prisoner whose anchor still
                 // names this cell.
-                return alive && another == cell;
+                return alive && prisonerAnchor == cell;
             }
         }
 
