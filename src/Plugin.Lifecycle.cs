@@ -370,7 +370,7 @@ namespace ValheimSquad
             if ((Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift)) && (JobsWorker()?.AddJob(hit.collider) ?? false)) return;
             // A survivor who is neither hostile nor recruited opens the medical menu instead of
             // receiving orders.
-            if (hitCharacter&&hitCharacter.GetComponent<SquadAgent>() is SquadAgent enemySurvivor&&!enemySurvivor.Hostile&&!enemySurvivor.Recruited) { OpenMedicalMenu(BodyHealth.Of(enemySurvivor.Body));return; }
+            if (hitCharacter&&hitCharacter.GetComponent<SquadAgent>() is SquadAgent neutralSurvivor&&!neutralSurvivor.Hostile&&!neutralSurvivor.Recruited) { OpenMedicalMenu(BodyHealth.Of(neutralSurvivor.Body));return; }
             Character[] targets = CommandUnits();
             // Portals, offering bowls, stations, tombstones and ships take only the primary
             // selection.

@@ -396,8 +396,8 @@ public sealed partial class Plugin : BaseUnityPlugin
         }
         foreach (var death in deathMapPins.Values) PresentDeathName(map, death, full);
         // The native grave pin takes the player's name.
-        if (DeathPin.GetValue(map) is Minimap.PinData dive && Player.m_localPlayer)
-        { dive.m_name = Player.m_localPlayer.GetPlayerName(); PresentDeathName(map, dive, full); }
+        if (DeathPin.GetValue(map) is Minimap.PinData grave && Player.m_localPlayer)
+        { grave.m_name = Player.m_localPlayer.GetPlayerName(); PresentDeathName(map, grave, full); }
     }
 
     void PresentDeathName(Minimap map, Minimap.PinData pin, bool full)
