@@ -216,10 +216,10 @@ namespace ValheimSquad
             {
                 return null;
             }
-            Character visual = part.GetComponentInParent<Character>();
-            if (visual)
+            Character character = part.GetComponentInParent<Character>();
+            if (character)
             {
-                return visual;
+                return character;
             }
             DownedBodyProxy proxy = part.GetComponentInParent<DownedBodyProxy>();
             return proxy && proxy.Owner ? proxy.Owner.Body : null;
@@ -456,7 +456,7 @@ namespace ValheimSquad
                 }
                 int load; loads.TryGetValue(pair.Value.Target, out load); loads[pair.Value.Target] = load + 1;
             }
-            T best = null; int bestLoad = int.MaxValue; int bestOwner = int.MaxValue; float bestDistance = float.MaxValue;
+            T best = null; int bestLoad = int.MaxValue; int bestKind = int.MaxValue; float bestDistance = float.MaxValue;
             foreach (T target in candidates)
             {
                 if (target == null || ReferenceEquals(target, actor) || !alive(target))
@@ -464,13 +464,13 @@ namespace ValheimSquad
                     continue;
                 }
                 int load; loads.TryGetValue(target, out load);
-                Entry owner;
-                int kind = entries.TryGetValue(target, out owner) && ReferenceEquals(owner.Target, actor)
+                Entry targetEntry;
+                int kind = entries.TryGetValue(target, out targetEntry) && ReferenceEquals(targetEntry.Target, actor)
                     ? 0 : current != null && ReferenceEquals(current.Target, target) ? 1 : 2;
                 float gap = distance(target);
-                if (load < bestLoad || load == bestLoad && (kind < bestOwner || kind == bestOwner && gap < bestDistance))
+                if (load < bestLoad || load == bestLoad && (kind < bestKind || kind == bestKind && gap < bestDistance))
                 {
-                    best = target; bestLoad = load; bestOwner = kind; bestDistance = gap;
+                    best = target; bestLoad = load; bestKind = kind; bestDistance = gap;
                 }
             }
             if (best != null)
