@@ -42,17 +42,17 @@ public static class MagicSkills
             reading = true;
             try
             {
-                var blood = (Skills.Skill)Get.Invoke(skills, new object[] { (Skills.SkillType)9 });
-                var eye = (Skills.Skill)Get.Invoke(skills, new object[] { (Skills.SkillType)10 });
+                var pooled = (Skills.Skill)Get.Invoke(skills, new object[] { (Skills.SkillType)9 });
+                var other = (Skills.Skill)Get.Invoke(skills, new object[] { (Skills.SkillType)10 });
                 // The higher skill wins: level first, then accumulator on a tie. For example, 9 at
                 // 20 and 10 at 35 leaves 9 at 35 with 10's accumulator.
-                if (eye.m_level > blood.m_level || eye.m_level == blood.m_level && eye.m_accumulator > blood.m_accumulator)
+                if (other.m_level > pooled.m_level || other.m_level == pooled.m_level && other.m_accumulator > pooled.m_accumulator)
                 {
-                    blood.m_level = eye.m_level;
-                    blood.m_accumulator = eye.m_accumulator;
+                    pooled.m_level = other.m_level;
+                    pooled.m_accumulator = other.m_accumulator;
                 }
                 // The merged level is kept within 1 to 100 even when neither source was.
-                blood.m_level = Mathf.Clamp(blood.m_level, 1f, 100f);
+                pooled.m_level = Mathf.Clamp(pooled.m_level, 1f, 100f);
                 migrated.Add(skills, new object());
             }
             finally { reading = false; }
@@ -514,12 +514,12 @@ public sealed class MeleeTurns<T> where T : class
     }
     public void Prune(float now)
     {
-        var empty = new List<T>();
+        var stale = new List<T>();
         foreach (var pair in choices)
-            if (!alive(pair.Key) || !alive(pair.Value) || !seen.TryGetValue(pair.Key, out float last) || now - last > 3f) empty.Add(pair.Key);
-        foreach (T actor in empty) Release(actor); empty.Clear();
+            if (!alive(pair.Key) || !alive(pair.Value) || !seen.TryGetValue(pair.Key, out float last) || now - last > 3f) stale.Add(pair.Key);
+        foreach (T actor in stale) Release(actor); stale.Clear();
         foreach (var pair in targets)
-            if (!alive(pair.Key) || (pair.Value.Queue.Count == 0 && now > pair.Value.Until + 3f)) empty.Add(pair.Key);
-        foreach (T target in empty) targets.Remove(target);
+            if (!alive(pair.Key) || (pair.Value.Queue.Count == 0 && now > pair.Value.Until + 3f)) stale.Add(pair.Key);
+        foreach (T target in stale) targets.Remove(target);
     }
 }
