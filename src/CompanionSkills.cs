@@ -111,7 +111,7 @@ public sealed class CompanionSkills : MonoBehaviour
         if (UnifiedSkills.Level(body, type, out float unified)) return unified;
         var native = (Skills.Skill)Get.Invoke(skills, new object[] { type });
         float level = native.m_level;
-        var seman = body.GetSEMan(); seman?.ModifySkillLevel(type, ref level);
+        body.GetSEMan()?.ModifySkillLevel(type, ref level);
         return Mathf.Clamp(level, 0f, 100f);
     }
 

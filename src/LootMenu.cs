@@ -173,7 +173,7 @@ namespace ValheimSquad
         }
         static bool TravellerTeleporting(Character original)
         {
-            return (actor ? (Character)actor : original).IsTeleporting();
+            return (actor ? actor : original).IsTeleporting();
         }
         static bool TravellerUnique(Humanoid original, string key)
         {
