@@ -42,12 +42,12 @@ public static bool Handles(Humanoid actor,ItemDrop.ItemData item)
 static bool EitrMeal(Humanoid actor,ItemDrop.ItemData item) { return false; }
 public static bool CanEat(Humanoid actor,ItemDrop.ItemData item)
 { if(!actor||actor.IsDead()||BodyHealth.Incapacitated(actor)) return false;
-  var hunger=HumanHunger.Of(actor); hunger.Ensure(); return hunger.Value<300f||EitrMeal(actor,item); }
+  var hunger=HumanHunger.Of(actor); hunger.Ensure(); return hunger.Value<HungerRules.Maximum||EitrMeal(actor,item); }
 public static bool Consume(Humanoid actor,Inventory inventory,ItemDrop.ItemData item,bool fed)
 { if(!Handles(actor,item)||!actor||actor.IsDead()||inventory==null||!inventory.ContainsItem(item)||item.m_stack<=0
     ||(!fed&&BodyHealth.Incapacitated(actor))) return false;
   var hunger=HumanHunger.Of(actor); hunger.Ensure(); bool eitr=EitrMeal(actor,item);
-  if(hunger.Value>=300f&&!eitr) return false;
+  if(hunger.Value>=HungerRules.Maximum&&!eitr) return false;
   // A one-item copy is taken before removal, so nutrition and the consume effect remain available
   // after the stack shrinks.
   var consumed=item.Clone(); consumed.m_stack=1; bool vanilla=false;
