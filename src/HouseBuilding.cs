@@ -76,8 +76,8 @@ internal static class HouseBuilding
     // The roof rise is the height span of the roof's snap points, and anything outside 0.5 to 1.5
     // m falls back to 1. Snaps at y 0, 0.5 and 1 give a rise of 1, so the inner roof row and the
     // ridge sit 1 m above the 2 m wall top.
-    float center = snaps.Length < 3 ? 1 : snaps.Max(p => p.y) - snaps.Min(p => p.y);
-    if (center < 0.5f || center > 1.5f) center = 1;
+    float rise = snaps.Length < 3 ? 1 : snaps.Max(p => p.y) - snaps.Min(p => p.y);
+    if (rise < 0.5f || rise > 1.5f) rise = 1;
     float doorZ = hearthIncluded ? 0 : 7;
     void Lay(Piece piece, float x, float y, float z, float yaw = 0)
     {
@@ -96,29 +96,29 @@ internal static class HouseBuilding
     void Cap(Piece piece, Vector3 low, Vector3 inward, bool triangle = false)
     {
       Vector3[] p = Snaps(piece);
-      Vector3 span = new(0, 0, 1);
-      float span_yaw = 180;
+      Vector3 anchor = new(0, 0, 1);
+      float slopeYaw = 180;
       if (p.Length > 2)
       {
         float min = p.Min(v => v.y), max = p.Max(v => v.y);
         // A 6 cm tolerance groups the snaps on the lower edge and on the ridge. A piece less than
-        // 0.4 m tall keeps the default span and a 180° yaw.
+        // 0.4 m tall keeps the default anchor and a 180° yaw.
         Vector3[] bottom = p.Where(v => v.y < min + .06f).ToArray();
         Vector3[] ridge = p.Where(v => v.y > max - .06f).ToArray();
         if (max - min > .4f && bottom.Length > 0 && ridge.Length > 0)
         {
-          span = bottom.Aggregate(Vector3.zero, (sum, v) => sum + v) / bottom.Length;
-          Vector3 direction = ridge.Aggregate(Vector3.zero, (sum, v) => sum + v) / ridge.Length - span;
-          span_yaw = Mathf.Atan2(direction.x, direction.z) * Mathf.Rad2Deg;
+          anchor = bottom.Aggregate(Vector3.zero, (sum, v) => sum + v) / bottom.Length;
+          Vector3 direction = ridge.Aggregate(Vector3.zero, (sum, v) => sum + v) / ridge.Length - anchor;
+          slopeYaw = Mathf.Atan2(direction.x, direction.z) * Mathf.Rad2Deg;
           // Corner pieces are anchored at the bottom snap lying farthest back along the slope, not
           // at the middle of the lower edge.
-          if (triangle) span = bottom.OrderBy(p => Vector3.Dot(p, direction)).First();
+          if (triangle) anchor = bottom.OrderBy(p => Vector3.Dot(p, direction)).First();
         }
       }
       // This turns the slope so it climbs along the inward direction, with the lower edge sitting
       // on `low`.
-      Quaternion rotation = Quaternion.LookRotation(inward) * Quaternion.Euler(0, -span_yaw, 0);
-      parts.Add(new() { Piece = piece, Point = low - rotation * span, Rotation = rotation });
+      Quaternion rotation = Quaternion.LookRotation(inward) * Quaternion.Euler(0, -slopeYaw, 0);
+      parts.Add(new() { Piece = piece, Point = low - rotation * anchor, Rotation = rotation });
     }
     foreach (int dx in new[] { -4, -2, 0, 2, 4 }) for (int z = -halfLength; z <= halfLength; z += 2) FrameFloor(post, dx, -2, z);
     // The cell at x -1, z doorZ is left open for the 2 × 2 m gap under the chimney. The roof loop
@@ -140,11 +140,11 @@ internal static class HouseBuilding
       for (int x = -3; x <= 3; x += 2)
       {
         if (Mathf.Abs(x) == 1) FrameFloor(edge, x, 2, z, 180);
-        Cap(corner, new(x - Mathf.Sign(-x), 2 + (Mathf.Abs(x) == 1 ? center : 0), z), x < 0 ? Vector3.right : Vector3.left, true);
+        Cap(corner, new(x - Mathf.Sign(-x), 2 + (Mathf.Abs(x) == 1 ? rise : 0), z), x < 0 ? Vector3.right : Vector3.left, true);
       }
     }
-    for (int z = 1 - halfLength; z < halfLength; z += 2) for (int x = -3; x <= 3; x += 2) if (x != -1 || z != doorZ) { float sign = Mathf.Sign(x); Cap(roof, new(x + sign, 2 + (Mathf.Abs(x) == 1 ? center : 0), z), -sign * Vector3.right); }
-    float high = 2 + center;
+    for (int z = 1 - halfLength; z < halfLength; z += 2) for (int x = -3; x <= 3; x += 2) if (x != -1 || z != doorZ) { float sign = Mathf.Sign(x); Cap(roof, new(x + sign, 2 + (Mathf.Abs(x) == 1 ? rise : 0), z), -sign * Vector3.right); }
+    float high = 2 + rise;
     for (int y = 0; y <= (hearthIncluded ? 0 : 2); y += 2) { FrameFloor(wall, -2, high + y, doorZ, 90); FrameFloor(wall, 0, high + y, doorZ, 270); FrameFloor(wall, -1, high + y, doorZ - 1); FrameFloor(wall, -1, high + y, doorZ + 1, 180); }
     foreach (float x in new[] { -2, 0 }) foreach (float z in new[] { doorZ - 1, doorZ + 1 }) for (int y = 0; y <= (hearthIncluded ? 4 : 6); y += 2) FrameFloor(post, x, y, z);
     Cap(roof, new(-2, hearthIncluded ? 6 : 8, doorZ), Vector3.right);
@@ -191,12 +191,12 @@ internal static class HouseBuilding
   internal static string Validate(Piece tool, ref Vector3 point, Quaternion rotation, CraftingStation station)
   {
     // The tool must come from the models list. Any other piece throws here.
-    int house = models[tool].HalfLength;
+    int halfLength = models[tool].HalfLength;
     if (!ZoneSystem.instance || Character.InInterior(point)) return "Escolha terreno ao ar livre.";
     float min = float.MaxValue, max = float.MinValue;
     // The ground is sampled on a 1 m grid. The large hall checks 9 × 21 = 189 points, and an empty
     // string means the spot is accepted.
-    for (int x = -4; x <= 4; x++) for (int z = -house; z <= house; z++)
+    for (int x = -4; x <= 4; x++) for (int z = -halfLength; z <= halfLength; z++)
     {
       Vector3 at = point + rotation * new Vector3(x, 0, z);
       if (!RegionReadiness.Area(at) || !Physics.Raycast(at + Vector3.up * 12, Vector3.down, out RaycastHit terrain, 24, groundMask, QueryTriggerInteraction.Ignore)) return "Aguarde todo o terreno da casa carregar.";
@@ -217,7 +217,7 @@ internal static class HouseBuilding
     point.y = max + .08f;
     // The box is centred 4.2 m above the floor with half height 4.6, so it covers from 0.4 m below
     // to 8.8 m above, 8 cm wider than the footprint on each side.
-    foreach (Collider hit in Physics.OverlapBox(point + Vector3.up * 4.2f, new(4.08f, 4.6f, house + .08f), rotation, obstacleMask, QueryTriggerInteraction.Ignore))
+    foreach (Collider hit in Physics.OverlapBox(point + Vector3.up * 4.2f, new(4.08f, 4.6f, halfLength + .08f), rotation, obstacleMask, QueryTriggerInteraction.Ignore))
     {
       if (hit.GetComponentInParent<Piece>() || hit.GetComponentInParent<TreeBase>() || hit.GetComponentInParent<TreeLog>() || hit.GetComponentInParent<IDestructible>() != null || hit.GetComponentInParent<Character>()) return "Há um obstáculo ou personagem na área da casa.";
       if (hit.gameObject.layer == LayerMask.NameToLayer("static_solid")) return "Há uma rocha ou outra estrutura na área da casa.";
