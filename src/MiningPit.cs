@@ -103,8 +103,8 @@ namespace ValheimSquad
             if (!found) return "Não há saída alcançável neste lado. Gire a entrada ou reposicione o poço.";
             // Centre and half-length of the span z -3..MaxZ. For example, MaxZ 11 gives centre 4
             // and half-length 7.
-            float localZ = (plan.MaxZ - 3f) * .5f, length = (plan.MaxZ + 3f) * .5f;
-            if (!PrivateArea.CheckAccess(point + rotation * Vector3.forward * localZ, length + 1f, false, false)) return "Área protegida.";
+            float localZ = (plan.MaxZ - 3f) * .5f, halfLength = (plan.MaxZ + 3f) * .5f;
+            if (!PrivateArea.CheckAccess(point + rotation * Vector3.forward * localZ, halfLength + 1f, false, false)) return "Área protegida.";
             for (int x = -3; x <= 3; x++) for (int z = -3; z <= plan.MaxZ; z++) {
                 Vector3 cell = point + rotation * new Vector3(x, 0, z);
                 // One unloaded cell fails the whole pit rather than digging a partial shape.
@@ -120,7 +120,7 @@ namespace ValheimSquad
             var centre = point + rotation * new Vector3(0, 0, localZ); centre.y = (plan.Floor + plan.Entry) * .5f;
             // Terrain and water layers are excluded, so only objects on other layers can block.
             // Triggers are ignored.
-            foreach (var hit in Physics.OverlapBox(centre, new Vector3(3.4f, (plan.Entry - plan.Floor) * .5f + 4f, length + .4f), rotation, ~LayerMask.GetMask("terrain", "water"), QueryTriggerInteraction.Ignore))
+            foreach (var hit in Physics.OverlapBox(centre, new Vector3(3.4f, (plan.Entry - plan.Floor) * .5f + 4f, halfLength + .4f), rotation, ~LayerMask.GetMask("terrain", "water"), QueryTriggerInteraction.Ignore))
             {
                 if (hit.GetComponentInParent<Piece>()) return "Há uma construção na área de escavação ou entrada.";
                 if (hit.GetComponentInParent<TreeBase>() || hit.GetComponentInParent<TreeLog>()) return "Retire as árvores ou troncos da área antes de escavar.";
