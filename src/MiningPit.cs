@@ -89,7 +89,7 @@ namespace ValheimSquad
         /// </summary>
         internal static string Validate(Vector3 point, Quaternion rotation, out MiningPitPlan plan)
         {
-            plan = new MiningPitPlan { Point = point, Floor = point.y - 4f, Entry = point.y, Steps = 4 };
+            plan = new MiningPitPlan { Point = point, Floor = point.y - MiningPitRules.Depth, Entry = point.y, Steps = 4 };
             if (Character.InInterior(point)) return "Não é possível escavar dentro de dungeons.";
             if (!RegionReadiness.Area(point)) return "Aguarde a área carregar.";
             bool found = false;
