@@ -26,7 +26,7 @@ namespace ValheimSquad
         /// <summary>
         /// Only the squad and prisoners held by the player have hunger.
         /// </summary>
-        public static bool Managed(Character actor)=>(bool)actor&&(HumanFactions.PlayerSide(actor)||PrisonerCustody.PlayerHeld(actor));
+        public static bool Managed(Character actor)=>actor&&(HumanFactions.PlayerSide(actor)||PrisonerCustody.PlayerHeld(actor));
         public static HumanHunger Of(Character actor)
         {
             if(!actor||!CombatLearning.Human(actor))return null;

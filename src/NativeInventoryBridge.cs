@@ -232,8 +232,7 @@ public static class NativeInventoryBridge {
         // Interact may open the window through Show during the call or later, so the actor is kept
         // for a short window keyed to this container.
         pendingUntil = Time.unscaledTime + 5f;
-        var opened = container.Interact(actor, false, false);
-        return opened;
+        return container.Interact(actor, false, false);
     }
     public static void ShowContainerFor(Humanoid actor, Container container) {
         // Cleared in finally so a failed Show cannot bind a later, unrelated Show to this actor.
@@ -434,8 +433,7 @@ static class NativeActorVoidActions {
 static class NativeSkillsInspection {
     static bool Prefix() {
         if (!Plugin.Ready || !Plugin.Strategic || !NativeInventoryBridge.Actor) return true;
-        var actor = NativeInventoryBridge.Actor;
-        Plugin.Instance.InspectSkills(actor);
+        Plugin.Instance.InspectSkills(NativeInventoryBridge.Actor);
         return false;
     }
 }

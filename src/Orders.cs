@@ -29,7 +29,7 @@ namespace ValheimSquad {
       if(hit.GetComponentInParent<OfferingBowl>()) return "Invocar chefe";
       if(WildBeehive.Find(hit)) return "Atacar colmeia"; if(DvergrCrate.Find(hit)) return "Atacar caixa";
       if(hit.GetComponentInParent<ShipControlls>()) return "Pilotar";
-      var item=hit.GetComponentInParent<ItemDrop>(); if(item) return "Coletar";
+      if(hit.GetComponentInParent<ItemDrop>()) return "Coletar";
       if(DownedBodyProxy.Resolve(hit)) return "Personagem";
       if(hit.GetComponentInParent<TombStone>()) return "Abrir lápide";
       if(WoodTarget.Find(hit)) return "Cortar madeira";
