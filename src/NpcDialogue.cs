@@ -240,9 +240,9 @@ public static class NpcDialogue
         if (PrisonerCustody.PlayerHeld(subject))
         {
             // On failure the returned text is shown as the prisoner's reply.
-            if (!PrisonRecruitment.Begin(partner!, out prisonVariant, out var prisonProof))
+            if (!PrisonRecruitment.Begin(partner!, out prisonVariant, out var prisonReply))
             {
-                Add(false, prisonProof);
+                Add(false, prisonReply);
                 return;
             }
             prisonIndex = 0;
@@ -397,8 +397,8 @@ public static class NpcDialogue
                     }
                     else
                     {
-                        bool converted = PrisonRecruitment.Finish(partner!, actor!, out var proof);
-                        Add(false, proof);
+                        bool converted = PrisonRecruitment.Finish(partner!, actor!, out var reply);
+                        Add(false, reply);
                         stage = converted ? Stage.Topics : Stage.PrisonDenied;
                     }
                 }
