@@ -11,10 +11,10 @@ namespace ValheimSquad {
     public bool Active => !(target is null); public bool CombatOrder => !followingCharacter && target is Character;
 
     public Character CombatTarget => followingCharacter ? null : target as Character;
-    public string Status { get; private set; }=""; Component target; Collider woodCollider; Vector3 woodOffset, point;
+    public string Status { get; private set; }=""; Component target; Collider targetCollider; Vector3 targetOffset, point;
     float repath, action, nextCombatAttempt, logSearchTime; Vector3 woodOrigin;
     bool followFallenWood;
-    internal Collider HiveCollider => WildBeehive.IsHive(target) ? woodCollider : null;
+    internal Collider HiveCollider => WildBeehive.IsHive(target) ? targetCollider : null;
     internal void RefreshCombatWeapon() => combatWeaponSelected = false;
     bool followingCharacter;
     bool combatWeaponSelected;
@@ -46,20 +46,20 @@ namespace ValheimSquad {
       Cancel(); point=location; string kind=Kind(hit);
       if(kind=="Usar portal") target=hit.GetComponentInParent<TeleportWorld>();
       else if(kind=="Invocar chefe") target=hit.GetComponentInParent<OfferingBowl>();
-      else if(kind=="Atacar colmeia"){target=WildBeehive.Find(hit);CombatPosture.Set(body,null,false);woodCollider=WildBeehive.HitSurface(target,hit);woodOffset=woodCollider.bounds.center-target.transform.position;}
-      else if(kind=="Atacar caixa"){target=DvergrCrate.Find(hit);woodCollider=hit;woodOffset=location-target.transform.position;}
+      else if(kind=="Atacar colmeia"){target=WildBeehive.Find(hit);CombatPosture.Set(body,null,false);targetCollider=WildBeehive.HitSurface(target,hit);targetOffset=targetCollider.bounds.center-target.transform.position;}
+      else if(kind=="Atacar caixa"){target=DvergrCrate.Find(hit);targetCollider=hit;targetOffset=location-target.transform.position;}
       else if(kind=="Pilotar") target=hit.GetComponentInParent<ShipControlls>();
       else if(kind=="Personagem") target=CombatDirector.Resolve(body,DownedBodyProxy.Resolve(hit));
       else if(kind=="Coletar") target=hit.GetComponentInParent<ItemDrop>();
       else if(kind=="Abrir lápide") target=hit.GetComponentInParent<TombStone>();
-      else if(kind=="Cortar madeira"){target=WoodTarget.Find(hit);woodCollider=hit;woodOffset=location-target.transform.position;
+      else if(kind=="Cortar madeira"){target=WoodTarget.Find(hit);targetCollider=hit;targetOffset=location-target.transform.position;
         // Only trees and logs remember their origin, so the logs left by a fall can be found
         // later.
         followFallenWood=target is TreeBase||target is TreeLog; woodOrigin=target.transform.position; logSearchTime=1f;}
       else if(kind=="Minerar"){
         target=(Component)FiniteOre.Find(hit)??hit.GetComponentInParent<MineRock>()??
           (Component)hit.GetComponentInParent<MineRock5>()??hit.GetComponentInParent<Destructible>();
-        woodCollider=hit;woodOffset=location-target.transform.position;}
+        targetCollider=hit;targetOffset=location-target.transform.position;}
       else if(kind=="Interagir") target=hit.GetComponentInParent<Interactable>() as Component;
       // A character reached through Set gets combat posture and weapon selection only when it is
       // not being followed.
@@ -73,7 +73,7 @@ namespace ValheimSquad {
       CombatDirector.Release(body);
       SquadPace.Release(body);
       // Set, Attack and Follow all call this first, so no state from the previous order survives.
-      followingCharacter=false; combatWeaponSelected=false; followFallenWood=false; target=null; woodCollider=null;
+      followingCharacter=false; combatWeaponSelected=false; followFallenWood=false; target=null; targetCollider=null;
       nav.Stop("Parado"); Status=""; repath=0; action=0; nextCombatAttempt=0;
     }
     public void Attack(Character enemy) {
@@ -97,8 +97,8 @@ namespace ValheimSquad {
         var nearby=Physics.OverlapSphere(woodOrigin,9f,~0,QueryTriggerInteraction.Ignore)
           .Where(c=>c&&c.enabled&&c.GetComponentInParent<TreeLog>());
         var log=nearby.OrderBy(c=>(c.bounds.center-woodOrigin).sqrMagnitude).FirstOrDefault();
-        if(log){target=log.GetComponentInParent<TreeLog>();woodCollider=log;point=log.bounds.center;
-          woodOffset=point-target.transform.position;logSearchTime=1f;}
+        if(log){target=log.GetComponentInParent<TreeLog>();targetCollider=log;point=log.bounds.center;
+          targetOffset=point-target.transform.position;logSearchTime=1f;}
         return;
       }
       // A vanished target ends the order; the Status check keeps an idle body from cancelling
@@ -136,13 +136,13 @@ namespace ValheimSquad {
       bool breakingCrate=Status=="Atacar caixa";
       bool hive=WildBeehive.IsHive(target);
       if(hive) {
-        Vector3 hiveCenter=woodCollider?woodCollider.bounds.center:target.transform.position;
+        Vector3 hiveCenter=targetCollider?targetCollider.bounds.center:target.transform.position;
         if(!CombatPosture.Ranged(body))SelectCombatWeapon();
         else if(hiveCenter.y>CharacterAnchor.Head(body).y+.25f&&!body.InAttack()&&!combatWeaponSelected)
           combatWeaponSelected=CombatWeapon.Equip(body,true);
         if(CombatPosture.Ranged(body) && RangedCombat.IsRanged(body)) {
           RemoteSimulation.Own(target);
-          Status=RangedCombat.TickStructure(body,target,woodCollider,nav,dt);
+          Status=RangedCombat.TickStructure(body,target,targetCollider,nav,dt);
           return;
         }
       }
@@ -155,19 +155,19 @@ namespace ValheimSquad {
       var destination=ship?StrategicSailing.HelmPoint(ship):melee?melee.transform.position:(drop?drop.transform.position:
                   (station?station.transform.position:
                   (grave?grave.transform.position:point)));
-      if((harvest||breakingCrate||hive)&&woodCollider) {
+      if((harvest||breakingCrate||hive)&&targetCollider) {
         // Aim at the clicked point on the collider's surface, as seen from the body.
         var eye=body.transform.position+Vector3.up;
-        Vector3 aim=target.transform.position+woodOffset;
+        Vector3 aim=target.transform.position+targetOffset;
         // Trees are aimed 1 m above their root rather than at the clicked offset.
         if(target is TreeBase) aim=target.transform.position+Vector3.up;
         Ray incident=new Ray(eye,aim-eye);
         // Unity's ClosestPoint does not work on non-convex mesh colliders, so a ray is cast with a
         // 2 m margin, falling back to the aim point.
-        if(woodCollider is MeshCollider concave&&!concave.convex)
-          destination=woodCollider.Raycast(incident,out RaycastHit woodHit,
-            Vector3.Distance(eye,aim)+2f)?woodHit.point:aim;
-        else destination=woodCollider.ClosestPoint(eye);
+        if(targetCollider is MeshCollider concave&&!concave.convex)
+          destination=targetCollider.Raycast(incident,out RaycastHit surfaceHit,
+            Vector3.Distance(eye,aim)+2f)?surfaceHit.point:aim;
+        else destination=targetCollider.ClosestPoint(eye);
       }
       if(hive&&destination.y>CharacterAnchor.Head(body).y+.25f){
         // A hive above head height: stand on the ground below it, or give up when
@@ -198,7 +198,7 @@ namespace ValheimSquad {
           nav.Status.StartsWith("Nado bloqueado"))){Status=nav.Status;target=null;followFallenWood=false;return;}
         // Only moving or collider-based targets repath every 2 s; the others only when navigation
         // stops.
-        if(!nav.Active||((melee||drop||woodCollider||grave||ship)&&repath<=0)) { repath=2f; nav.Move(destination); }
+        if(!nav.Active||((melee||drop||targetCollider||grave||ship)&&repath<=0)) { repath=2f; nav.Move(destination); }
         nav.Tick(dt); return;
       }
       nav.Stop("Parado"); RemoteSimulation.Own(target);
@@ -212,7 +212,7 @@ namespace ValheimSquad {
         drop.Pickup(body); return; }
       if(!harvest && !breakingCrate && !hive && !melee) {
         // Arrived: let the game's own interaction run for this body.
-        var order=target as Interactable;Cancel();order?.Interact(body,false,false); return;
+        var interactable=target as Interactable;Cancel();interactable?.Interact(body,false,false); return;
       }
       if(breakingCrate && RangedCombat.IsRanged(body)) {
         Cancel();Status="Equipe uma arma corpo a corpo para quebrar a caixa";
