@@ -254,9 +254,9 @@ public sealed partial class Plugin : BaseUnityPlugin
         // expose more requested-item/preview rows, but the input bar stays put.
         hudBlocks[4] = new Rect(rightStart, firstRow - blockHeight - 54, Screen.width - 8 - rightStart, 50);
         // Selector width is between 1 and 100.
-        float gap = Mathf.Min(100f, Mathf.Max(1f, rightStart - left - 6));
+        float selectorWidth = Mathf.Min(100f, Mathf.Max(1f, rightStart - left - 6));
         // Sits 6 px above the roster (46 above its top, 40 tall).
-        hudBlocks[3] = new Rect(rightStart - 6 - gap, firstRow - rosterHeight - 46, gap, 40);
+        hudBlocks[3] = new Rect(rightStart - 6 - selectorWidth, firstRow - rosterHeight - 46, selectorWidth, 40);
         // On collision it moves to 46 above the first block row, keeping the same 6 px gap.
         if (hudBlocks[3].Overlaps(hudBlocks[0]) || hudBlocks[3].Overlaps(hudBlocks[1])) hudBlocks[3].y = wrapOffset - 46;
         hudRoster = new Rect(left, firstRow - rosterHeight, width, rosterHeight);
