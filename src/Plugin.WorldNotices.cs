@@ -452,15 +452,15 @@ namespace ValheimSquad
             Rect nameRect = new Rect(rect.x + 3f, rect.y + 1f, rect.width - 6f, 15f);
             GUI.Label(nameRect, Name(member) + ModText.Get(" • Nv ") +
                 (Individual.Of(member)?.Data?.Level ?? member.GetLevel()), cardText);
-            BodyHealth health2 = BodyHealth.Of(member);
-            if (health2)
+            BodyHealth memberHealth = BodyHealth.Of(member);
+            if (memberHealth)
             {
                 Color old = GUI.color;
                 // When health data exists, a status line replaces the bar. It turns red while the
                 // member is disabled or bleeding.
-                GUI.color = health2.Disabled || health2.State.Bleed > 0
+                GUI.color = memberHealth.Disabled || memberHealth.State.Bleed > 0
                     ? new Color(1f, .45f, .35f) : Color.white;
-                GUI.Label(new Rect(rect.x + 5f, rect.y + 20f, rect.width - 10f, 18f), ModText.Get(health2.Status), cardText);
+                GUI.Label(new Rect(rect.x + 5f, rect.y + 20f, rect.width - 10f, 18f), ModText.Get(memberHealth.Status), cardText);
                 GUI.color = old;
             }
             else DrawVital(new Rect(rect.x + 5f, rect.y + 20f, rect.width - 10f, 18f), member.GetHealth(), member.GetMaxHealth(), new Color(.48f, .07f, .06f), "PV");
@@ -541,17 +541,17 @@ namespace ValheimSquad
             // Index 2 draws red, index 1 yellow, and anything else white.
             GUI.color = index == 2 ? new Color(1f, .35f, .25f) :
                 index == 1 ? new Color(1f, .8f, .2f) : Color.white;
-            Sprite sprite2 = stealthSprites[index];
-            if (sprite2)
+            Sprite stealthSprite = stealthSprites[index];
+            if (stealthSprite)
             {
-                Vector4 uv = DataUtility.GetOuterUV(sprite2);
+                Vector4 uv = DataUtility.GetOuterUV(stealthSprite);
                 // The icon keeps the sprite's aspect ratio at a width of 20 px and is centred
                 // vertically. The Max(1) guards against a zero-width sprite.
-                float imageHeight = icon.width * sprite2.rect.height /
-                    Mathf.Max(1f, sprite2.rect.width);
+                float imageHeight = icon.width * stealthSprite.rect.height /
+                    Mathf.Max(1f, stealthSprite.rect.width);
                 icon.y += (icon.height - imageHeight) / 2f;
                 icon.height = imageHeight;
-                GUI.DrawTextureWithTexCoords(icon, sprite2.texture,
+                GUI.DrawTextureWithTexCoords(icon, stealthSprite.texture,
                     Rect.MinMaxRect(uv.x, uv.y, uv.z, uv.w));
             }
             else if (index == 0)
