@@ -194,15 +194,15 @@ namespace ValheimSquad
         {
             // Walks up the parents. The first valid hive view returns its Destructible, or else
             // its WearNTear.
-            for (Transform legacy = hit ? hit.transform : null; legacy;) {
-                var view = legacy.GetComponent<ZNetView>();
-                if (view && view.IsValid() && view.GetZDO().GetPrefab() == PrefabHash) return (Component)legacy.GetComponentInChildren<Destructible>() ?? legacy.GetComponentInChildren<WearNTear>();
-                legacy = legacy.parent;
+            for (Transform node = hit ? hit.transform : null; node;) {
+                var view = node.GetComponent<ZNetView>();
+                if (view && view.IsValid() && view.GetZDO().GetPrefab() == PrefabHash) return (Component)node.GetComponentInChildren<Destructible>() ?? node.GetComponentInChildren<WearNTear>();
+                node = node.parent;
             }
-            var damage = hit ? hit.GetComponentInParent<Destructible>() : null;
+            var destructible = hit ? hit.GetComponentInParent<Destructible>() : null;
             // Without a hive view, it uses the nearest parent Destructible only if it looks like a
             // hive.
-            return IsHive(damage) ? damage : null;
+            return IsHive(destructible) ? destructible : null;
         }
 
         // The trigger zone is 0.1–2 m above the HiveTree; use geometry, never that pick-only handle.
