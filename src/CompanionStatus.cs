@@ -115,10 +115,10 @@ public sealed class CompanionStatus : MonoBehaviour
         {
             // 100 is 10 squared, the same radius used for collection.
             if (!other || other == body || other.IsDead() || BodyHealth.Incapacitated(other) || (other.transform.position - body.transform.position).sqrMagnitude > 100f) continue;
-            var others = other.GetComponent<SquadAgent>(); var ai = other.GetComponent<MonsterAI>();
+            var otherAgent = other.GetComponent<SquadAgent>(); var ai = other.GetComponent<MonsterAI>();
             // A threat is a squad agent targeting this body, or an enemy that is alerted or
             // attacking.
-            if ((others && others.CombatTarget == body) || (BaseAI.IsEnemy(body, other) && ((ai && ai.IsAlerted()) || other.InAttack()))) { threat = true; break; }
+            if ((otherAgent && otherAgent.CombatTarget == body) || (BaseAI.IsEnemy(body, other) && ((ai && ai.IsAlerted()) || other.InAttack()))) { threat = true; break; }
         }
         bool resting = body.IsSitting() || BodyHealth.IsResting(body);
         bool wet = seman.HaveStatusEffect(WetHash);
