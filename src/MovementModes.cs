@@ -35,11 +35,11 @@ public static class MovementProgression
 [HarmonyPatch(typeof(SEMan), nameof(SEMan.ModifyRunStaminaDrain))]
 internal static class SustainableSprint
 {
-    private static readonly FieldInfo Character = AccessTools.Field(typeof(SEMan), "m_character");
+    private static readonly FieldInfo CharacterField = AccessTools.Field(typeof(SEMan), "m_character");
     private static void Postfix(SEMan __instance, ref float __1)
     {
         if (!Plugin.Ready) return;
-        var actor = Character.GetValue(__instance) as Character;
+        var actor = CharacterField.GetValue(__instance) as Character;
         // __1 is the stamina drain. The player's side pays none in strategic mode; every other
         // player or companion pays 75% of it.
         if (actor && Plugin.Strategic && HumanFactions.PlayerSide(actor)) { __1 = 0; return; }
