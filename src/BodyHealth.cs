@@ -199,7 +199,7 @@ public sealed class BodyHealth : MonoBehaviour {
     private void Awake() { Body = GetComponent<Humanoid>(); view = GetComponent<ZNetView>(); }
     private void Start() {
         if (!view || !view.IsValid()) return;
-        string saved = Body is Player owner && owner.m_customData.TryGetValue(Key, out string player) ? player : view.GetZDO().GetString(Key);
+        string saved = Body is Player owner && owner.m_customData.TryGetValue(Key, out string stored) ? stored : view.GetZDO().GetString(Key);
         if (saved != "") {
             try {
                 HealthState loaded = JsonUtility.FromJson<HealthState>(saved);

@@ -126,11 +126,11 @@ namespace ValheimSquad
                 // The retry time is set before Interact, so a door that does not change is not
                 // toggled again for 2 seconds.
                 requested[door] = Time.time + 2f;
-                var included = door.GetComponent<ZNetView>().GetZDO();
-                var state = included.GetInt(ZDOVars.s_state, 0);
+                var zdo = door.GetComponent<ZNetView>().GetZDO();
+                var state = zdo.GetInt(ZDOVars.s_state, 0);
                 door.Interact(humanoid, false, false);
                 // Reports success only when Interact actually changed the stored state.
-                if (included.GetInt(ZDOVars.s_state, 0) != state) opened = true;
+                if (zdo.GetInt(ZDOVars.s_state, 0) != state) opened = true;
             }
             return opened;
         }

@@ -159,8 +159,8 @@ public sealed class FiniteOre : MonoBehaviour
         hitFrames[body] = Time.frameCount;
         ZDO savedZdo = view.GetZDO();
         // Work builds up across hits and is turned into whole ores at the stored cost.
-        var left = savedZdo.GetInt(StockKey, 0); var remainingCost = savedZdo.GetFloat(CostKey, 1); var work = savedZdo.GetFloat(WorkKey, 0) + damage;
-        var goods = OreReserveRules.Earned(work, remainingCost, left);
+        var left = savedZdo.GetInt(StockKey, 0); var costPerOre = savedZdo.GetFloat(CostKey, 1); var work = savedZdo.GetFloat(WorkKey, 0) + damage;
+        var goods = OreReserveRules.Earned(work, costPerOre, left);
         var delivered = 0;
         var inventory = body.GetInventory();
         // Ores go in as single stacks and stop at the first refusal, so a nearly full bag takes
@@ -176,7 +176,7 @@ public sealed class FiniteOre : MonoBehaviour
         }
         // Work is stored before stock. The last argument tells Retained the bag stopped delivery
         // short of what was earned.
-        savedZdo.Set(WorkKey, OreReserveRules.Retained(work, remainingCost, delivered, delivered < goods));
+        savedZdo.Set(WorkKey, OreReserveRules.Retained(work, costPerOre, delivered, delivered < goods));
         // Stock falls only by what was actually delivered.
         savedZdo.Set(StockKey, left - delivered);
         // Only companions' tools lose durability here; this method never touches a player's tool.
