@@ -593,10 +593,10 @@ namespace ValheimSquad
                 WorldNotice(buildReason, null, false, noticePoint);
                 return;
             }
-            Vector3 noticeDrop;
+            Vector3 refundPoint;
             // A drop point for the refunded materials must exist before anything is removed.
             // Otherwise the click does nothing.
-            if (!TryDemolitionRefundPoint(piece.transform.position, out noticeDrop))
+            if (!TryDemolitionRefundPoint(piece.transform.position, out refundPoint))
             {
                 WorldNotice("Não há solo livre próximo para devolver os materiais.", null, false, noticePoint);
                 return;
@@ -611,7 +611,7 @@ namespace ValheimSquad
             {
                 // The drops are requested before the piece is removed, while the piece is still
                 // alive.
-                DemolitionDrops.Request(piece, noticeDrop);
+                DemolitionDrops.Request(piece, refundPoint);
                 piece.GetComponent<IRemoved>()?.OnRemoved();
                 WearNTear wear = piece ? piece.GetComponent<WearNTear>() : null;
                 // Pieces with WearNTear use its own removal. Other pieces drop their resources,

@@ -226,7 +226,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         GUI.color = Color.white;
         if (GUI.Button(new Rect(area.xMax - 55, y, 55, 20), ModText.Get("Info"))) InspectSkills(info);
         // O jogador compartilha a mesma linha de identidade, estado e barras dos membros do esquadrão.
-        string activity = info == player ? (survivorJobs?.CurrentJobStatus ?? (playerOrders?.Active == true ? playerOrders.Status : playerNav?.Status)) : (info.GetComponent<SquadAgent>() is { } metabolicAgent ? (metabolicAgent.Recruited ? metabolicAgent.Jobs.CurrentJobStatus : null) ?? metabolicAgent.Status : null);
+        string activity = info == player ? (survivorJobs?.CurrentJobStatus ?? (playerOrders?.Active == true ? playerOrders.Status : playerNav?.Status)) : (info.GetComponent<SquadAgent>() is { } agent ? (agent.Recruited ? agent.Jobs.CurrentJobStatus : null) ?? agent.Status : null);
         var body = BodyHealth.Of(info);
         // Characters with body health get the medical view instead of the plain bars and attribute
         // line.
@@ -240,9 +240,9 @@ public sealed partial class Plugin : BaseUnityPlugin
         DrawVital(new Rect(x, y + 58, area.width, 17), stamina, staminaMax, new Color(.4f, .29f, .025f), "EST", "", 0);
         string attributes = a != null ? ModText.Format("Nv {0} · Força {1:F0} · Atl. {2:F0} · Comb. {3:F0} · Def. {4:F0}", a.Level, a.Strength, a.Athletics, a.Combat, a.Defense) : ModText.Format("Nível nativo {0}", info.GetLevel());
         GUI.Label(new Rect(x, y + 78, area.width, 17), attributes, infoSmall);
-        SquadAgent hostileAgent = info.GetComponent<SquadAgent>();
+        SquadAgent infoAgent = info.GetComponent<SquadAgent>();
         // The recruitment hint shows only for agents that are neither hostile nor recruited.
-        if (hostileAgent && !hostileAgent.Hostile && !hostileAgent.Recruited)
+        if (infoAgent && !infoAgent.Hostile && !infoAgent.Recruited)
         {
             GUI.color = new Color(1f, .9f, .45f, 1);
             GUI.Label(new Rect(x, y + 96, area.width, 16), ModText.Get("Converse para negociar recrutamento."), infoCost);
