@@ -30,14 +30,14 @@ public sealed class StealthIndicator:MonoBehaviour
      if(!npc)continue;
      Character character=npc.GetComponent<Character>();
      if(!character||character==body||character.IsDead()||BodyHealth.Incapacitated(character))continue;
-     SquadAgent ally=character.GetComponent<SquadAgent>();
+     SquadAgent agent=character.GetComponent<SquadAgent>();
      // A non-recruited, non-hostile squad agent senses the body whenever it can see it, without
      // having to target it.
-     if(ally&&!ally.Recruited&&!BaseAI.IsEnemy(character,body))
+     if(agent&&!agent.Recruited&&!BaseAI.IsEnemy(character,body))
      {if(npc.CanSeeTarget(body))sensedUntil=Time.time+1;continue;}
      if(!BaseAI.IsEnemy(character,body))continue;
      // Squad agents are checked through CombatTarget, and other AI through its target creature.
-     if((ally?ally.CombatTarget:npc.GetTargetCreature())!=body)continue;
+     if((agent?agent.CombatTarget:npc.GetTargetCreature())!=body)continue;
      targetedUntil=Time.time+1;
      if(npc.CanSenseTarget(body))sensedUntil=Time.time+1;
     }
@@ -122,7 +122,7 @@ public sealed class StealthState:MonoBehaviour
  {
   // For players, the vanilla toggle is authoritative. Untoggling clears Requested, and no stealth
   // is computed here.
-  if(body is Player player){if(Requested&&PlayerToggle.GetValue(player)is bool vanillaOff&&!vanillaOff)Requested=false;return;}
+  if(body is Player player){if(Requested&&PlayerToggle.GetValue(player)is bool toggled&&!toggled)Requested=false;return;}
   // Synced every frame, even before the readiness and recruitment checks.
   ZSyncAnimation sync=GetComponent<ZSyncAnimation>();if(sync)sync.SetBool(CrouchHash,Active);
   if(!Plugin.Ready||Time.deltaTime<=0||!body||body.GetComponent<SquadAgent>()?.Recruited != true)return;

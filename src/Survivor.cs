@@ -93,10 +93,10 @@ void Update() { if(!Plugin.Ready||Time.timeScale<=0f) { last=transform.position;
   if(!(body is Player)) {
     // Equipped movement modifiers are summed, so a total of -0.1 multiplies drain by 1.1. Gear
     // run-stamina modifiers scale it the same way.
-    if(body.IsRunning()&&moved>.001f) { float agilityCost=CompanionSkills.Of(body)?.Level(Skills.SkillType.Run)??0f;
+    if(body.IsRunning()&&moved>.001f) { float runSkill=CompanionSkills.Of(body)?.Level(Skills.SkillType.Run)??0f;
       float moveBonus=0f,gearCost=0f; foreach(var gear in ((Humanoid)body).GetInventory().GetAllItems()) if(gear.m_equipped)
       { moveBonus+=gear.m_shared.m_movementModifier; gearCost+=gear.m_shared.m_runStaminaModifier; }
-      float drain=baseRunDrain*SurvivorRules.RunCostFactor(agilityCost)*(1f-moveBonus)*(1f+gearCost);
+      float drain=baseRunDrain*SurvivorRules.RunCostFactor(runSkill)*(1f-moveBonus)*(1f+gearCost);
       // Status effects may adjust the drain, which is passed as both the base value and the
       // result.
       body.GetSEMan()?.ModifyRunStaminaDrain(drain,ref drain,body.GetVelocity(),true);
