@@ -98,21 +98,21 @@ namespace ValheimSquad
         /// </summary>
         public static bool? Enemies(Character a,Character b)
         {
-            SquadAgent aa=a?a.GetComponent<SquadAgent>():null,bb=b?b.GetComponent<SquadAgent>():null;
-            if(!aa&&!bb)return null;
+            SquadAgent agentA=a?a.GetComponent<SquadAgent>():null,agentB=b?b.GetComponent<SquadAgent>():null;
+            if(!agentA&&!agentB)return null;
             if(!a||!b||a==b)return false;
-            if(aa&&bb)
+            if(agentA&&agentB)
             {
                 // Retaliation overrides recruitment and faction rules.
-                if(aa.RetaliatingAgainst(b)||bb.RetaliatingAgainst(a)) return true;
-                if(aa.Recruited&&bb.Recruited)return false;
-                if(aa.Recruited)return bb.Hostile;
-                if(bb.Recruited)return aa.Hostile;
-                return FactionRules.Enemies(aa.FactionId,bb.FactionId);
+                if(agentA.RetaliatingAgainst(b)||agentB.RetaliatingAgainst(a)) return true;
+                if(agentA.Recruited&&agentB.Recruited)return false;
+                if(agentA.Recruited)return agentB.Hostile;
+                if(agentB.Recruited)return agentA.Hostile;
+                return FactionRules.Enemies(agentA.FactionId,agentB.FactionId);
             }
-            if(aa&&b==Player.m_localPlayer)return !aa.Recruited&&aa.Hostile;
-            if(bb&&a==Player.m_localPlayer)return !bb.Recruited&&bb.Hostile;
-            Character other=aa?b:a;SquadAgent agent=aa?aa:bb;
+            if(agentA&&b==Player.m_localPlayer)return !agentA.Recruited&&agentA.Hostile;
+            if(agentB&&a==Player.m_localPlayer)return !agentB.Recruited&&agentB.Hostile;
+            Character other=agentA?b:a;SquadAgent agent=agentA?agentA:agentB;
             // Nobody outside the squad fights deer or AnimalsVeg. For recruits, vanilla rules
             // decide.
             if(IsDeer(other)||other.GetFaction()==Character.Faction.AnimalsVeg){return agent.Recruited?(bool?)null:false;}
