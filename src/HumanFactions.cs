@@ -22,7 +22,7 @@ namespace ValheimSquad
             witnessedLoot=config.Bind("Faccoes","PenalizarSaqueTestemunhado",true,"Perde 5 de reputação e provoca hostilidade local ao abrir o inventário de um NPC caído diante de alguém da facção dele.");
             // Only active factions get a setting; the rest stay null and RecruitMinimum reads 0.
             // The default is 30 for ids 2, 3 and 8 and up.
-            for(int i=1;i<=12;i++) if(FactionRules.Active(i))
+            for(int i=1;i<=FactionRules.Count;i++) if(FactionRules.Active(i))
                 recruit[i]=config.Bind("Faccoes",FactionRules.Keys[i]+"ReputacaoRecrutar",i==2||i==3||i>=8?30:0,new ConfigDescription("Reputação mínima para recrutar por ouro; o NPC também precisa estar sem agressão ativa e a facção não pode estar hostil.",new AcceptableValueRange<int>(-100,100)));
         }
         static void Load()
@@ -34,20 +34,20 @@ namespace ValheimSquad
             // Standing is kept as a global key "vs_human_rep_<id>_<value>", e.g.
             // "vs_human_rep_5_-20". The trailing underscore keeps id 1 from matching id 10's keys.
             foreach(string key in loaded.GetGlobalKeys())
-                for(int i=1;i<=12;i++) if(key.StartsWith(Prefix(i),StringComparison.Ordinal)&&int.TryParse(key.Substring(Prefix(i).Length),out int value))
+                for(int i=1;i<=FactionRules.Count;i++) if(key.StartsWith(Prefix(i),StringComparison.Ordinal)&&int.TryParse(key.Substring(Prefix(i).Length),out int value))
                     reputation[i]=Mathf.Clamp(value,-100,100);
         }
         /// <summary>
         /// Ids outside 1–12, including the squad, always read 100. Without a loaded world the
         /// defaults are returned.
         /// </summary>
-        public static int Reputation(int id){Load();return id<=0||id>12?100:!loaded?defaults[id]:reputation[id];}
-        public static int RecruitMinimum(int id)=>id<=0||id>12?0:recruit[id]?.Value??0;
+        public static int Reputation(int id){Load();return id<=0||id>FactionRules.Count?100:!loaded?defaults[id]:reputation[id];}
+        public static int RecruitMinimum(int id)=>id<=0||id>FactionRules.Count?0:recruit[id]?.Value??0;
         public static string DisplayName(int id)=>ModText.Get(Names[id]);
         public static string Relation(int id){int value=ReputationRules.Relation(Reputation(id));return ModText.Get(value<0?"Hostil":value>0?"Aliada":"Neutra");}
         public static void Change(int id,int delta,Character source=null,string speech=null)
         {
-            Load();if(!loaded||id<1||id>12||delta==0) return;
+            Load();if(!loaded||id<1||id>FactionRules.Count||delta==0) return;
             int old=reputation[id],value=ReputationRules.Clamp(old+delta);
             // If clamping leaves the value unchanged, nothing is stored; only the speech is shown.
             if(old==value){if(!string.IsNullOrEmpty(speech))Plugin.Instance?.MedicalNotice(speech,source,true);return;}
@@ -62,7 +62,7 @@ namespace ValheimSquad
             foreach(string key in loaded.GetGlobalKeys().ToArray()) if(key.StartsWith("vs_human_rep_",StringComparison.Ordinal))loaded.RemoveGlobalKey(key);
             Array.Copy(defaults,reputation,defaults.Length);
             // Defaults are written out explicitly rather than left implicit.
-            for(int i=1;i<=12;i++)loaded.SetGlobalKey(Prefix(i)+defaults[i]);
+            for(int i=1;i<=FactionRules.Count;i++)loaded.SetGlobalKey(Prefix(i)+defaults[i]);
         }
         public static bool PlayerSide(Character actor)=>(bool)actor&&(actor==Player.m_localPlayer||(actor.GetComponent<SquadAgent>()?.Recruited??false));
         /// <summary>
@@ -119,7 +119,7 @@ namespace ValheimSquad
             if(!agent.Recruited&&FactionRules.Minor(agent.FactionId)){
                 Character.Faction enemy=other.GetFaction();
                 // Faction 12 fights everything except Mistlands monsters and training dummies.
-                if(agent.FactionId==12)return enemy!=Character.Faction.MistlandsMonsters&&enemy!=Character.Faction.TrainingDummy;
+                if(agent.FactionId==FactionRules.Fogmen)return enemy!=Character.Faction.MistlandsMonsters&&enemy!=Character.Faction.TrainingDummy;
                 ZNetView view=other.GetComponent<ZNetView>();
                 // Other minor factions spare gd_king, forest monsters, undead, demons and dummies.
                 return (!view||!view.IsValid()||view.GetZDO().GetPrefab()!="gd_king".GetStableHashCode())&&enemy!=Character.Faction.ForestMonsters&&enemy!=Character.Faction.Undead&&enemy!=Character.Faction.Demon&&enemy!=Character.Faction.TrainingDummy;
