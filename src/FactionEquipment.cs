@@ -84,9 +84,9 @@ namespace ValheimSquad
             string[] armor = (light ? Light : Armor)[tier]; if (faction == 4 && tier == 0 && UnityEngine.Random.value < 0.5f) armor = Armor[0];
             // Faction 11 always wears Light[2] whatever the tier. Faction 12 gets no armor.
             // Faction 4 keeps each helmet only 30% of the time. Merchants get quality 1.
-            if (faction == 11) foreach (string name in Light[2]) Give(actor, name, quality);
-            else if (faction != 12 && mage) foreach (string name in tier >= 7 ? new[] { "ArmorDeepNorthMageChest", "ArmorDeepNorthMagelegs", "HelmetDNMage" } : tier >= 6 ? new[] { "ArmorMageChest_Ashlands", "ArmorMageLegs_Ashlands", "HelmetMage_Ashlands" } : new[] { "ArmorMageChest", "ArmorMageLegs", "HelmetMage" }) Give(actor, name, quality);
-            else if (faction != 12) foreach (string name in armor) if (faction != 4 || !name.StartsWith("Helmet") || UnityEngine.Random.value >= 0.7f) Give(actor, name, role == PatrolRole.Merchant ? 1 : quality);
+            if (faction == FactionRules.RootCult) foreach (string name in Light[2]) Give(actor, name, quality);
+            else if (faction != FactionRules.Fogmen && mage) foreach (string name in tier >= 7 ? new[] { "ArmorDeepNorthMageChest", "ArmorDeepNorthMagelegs", "HelmetDNMage" } : tier >= 6 ? new[] { "ArmorMageChest_Ashlands", "ArmorMageLegs_Ashlands", "HelmetMage_Ashlands" } : new[] { "ArmorMageChest", "ArmorMageLegs", "HelmetMage" }) Give(actor, name, quality);
+            else if (faction != FactionRules.Fogmen) foreach (string name in armor) if (faction != 4 || !name.StartsWith("Helmet") || UnityEngine.Random.value >= 0.7f) Give(actor, name, role == PatrolRole.Merchant ? 1 : quality);
             string cape = mage && tier == 7 ? "CapeDeepNorthMage" : (role == PatrolRole.Archer || role == PatrolRole.Merchant) && tier == 6 ? "CapeAsksvin" : Pick(Cape, tier);
             // Minor factions get neither cape nor shield.
             if (!FactionRules.Minor(faction)) Give(actor, cape, role == PatrolRole.Merchant ? 1 : quality);
@@ -104,7 +104,7 @@ namespace ValheimSquad
             else
             {
                 // Factions not listed fall back to Blunt, Axe or Spear.
-                string[][][] melee = faction == 11 ? new[] { Blunt, Spear, Sword } : faction == 6 ? new[] { Sword, Knife } : faction == 2 || faction == 7 ? new[] { Sword, Spear } : faction == 10 ? new[] { Axe, Sword } : faction == 9 ? new[] { Blunt, Spear, Sword } : faction == 3 ? new[] { Spear, Sword } : new[] { Blunt, Axe, Spear };
+                string[][][] melee = faction == FactionRules.RootCult ? new[] { Blunt, Spear, Sword } : faction == 6 ? new[] { Sword, Knife } : faction == 2 || faction == 7 ? new[] { Sword, Spear } : faction == 10 ? new[] { Axe, Sword } : faction == 9 ? new[] { Blunt, Spear, Sword } : faction == 3 ? new[] { Spear, Sword } : new[] { Blunt, Axe, Spear };
                 weapon = Pick(melee[UnityEngine.Random.Range(0, melee.Length)], tier);
                 if (!FactionRules.Minor(faction)) Give(actor, Shield[tier], quality);
             }
