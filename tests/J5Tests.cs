@@ -138,16 +138,23 @@ public class J5Tests : System.IDisposable
         Assert.True(Drawn("Prisioneiro libertado."));
     }
 
-    [Fact]
-    public void J5_5_APrisonerOnItsFeetCanBeExecuted()
+    // A captive carried into a cell 6 m away and healed there.
+    static (PrisonBed, BodyHealth) HealedPrisoner(Started w)
     {
-        using var w = Start();
         var cell = Cell(w, new Vector3(0, 0, 6));
         var captive = Downed(w.Player.transform.position + Vector3.right);
         BodyHealth.Of(w.Player).Carry(captive);
         Assert.True(PrisonerCustody.Place(w.Player, cell));
         captive.State = new HealthState();
         Engine.Run(50);
+        return (cell, captive);
+    }
+
+    [Fact]
+    public void J5_5_APrisonerOnItsFeetCanBeExecuted()
+    {
+        using var w = Start();
+        var (cell, captive) = HealedPrisoner(w);
         Assert.False(captive.LyingDown);
         Menu(cell, "Interagir com prisioneiro");
         Press("Executar");
@@ -167,12 +174,7 @@ public class J5Tests : System.IDisposable
         using var w = Start();
         foreach (var key in new[] { "ChanceIniciante", "ChanceVeterano" }) World.Plugin.Config.Bind("DialogosPrisioneiros", key, 0f).Value = 100f;
         World.Plugin.Config.Bind("DialogosPrisioneiros", "IntervaloSegundos", 0f).Value = 10f;
-        var cell = Cell(w, new Vector3(0, 0, 6));
-        var captive = Downed(w.Player.transform.position + Vector3.right);
-        BodyHealth.Of(w.Player).Carry(captive);
-        Assert.True(PrisonerCustody.Place(w.Player, cell));
-        captive.State = new HealthState();
-        Engine.Run(50);
+        var (cell, captive) = HealedPrisoner(w);
         var npc = captive.GetComponent<SquadAgent>();
         for (int attempt = 0; attempt < 2; attempt++)
         {
